@@ -1,0 +1,12 @@
+/*
+ * Declares a marker attribute allowed on any target, excluded from code coverage.
+ */
+using System;
+using System.Linq;
+
+namespace Microsoft.CodeAnalysis
+{
+    [AttributeUsage(AttributeTargets.All)]
+    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    internal sealed class EmbeddedAttribute : Attribute { }
+}

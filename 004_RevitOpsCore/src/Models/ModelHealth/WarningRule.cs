@@ -1,0 +1,9 @@
+namespace RevitOps.Core.Models.ModelHealth;
+
+/// <summary>One rule inside a ruleset.</summary>
+public sealed record WarningRule(
+    string RuleName,
+    string WarningGuid,
+    string DescriptionContains,
+    WarningSeverity Severity,
+    string RecommendedAction);

@@ -1,0 +1,38 @@
+using System.Text.Json.Serialization;
+using RevitOps.Core.Models.Deliverables;
+using RevitOps.Core.Models.Licensing;
+using RevitOps.Core.Models.ModelHealth;
+using RevitOps.Core.Models.ParameterSync;
+
+namespace RevitOps.Core.Serialization
+{
+    /// <summary>
+    /// Source-generated serializer context for the parameter sync, deliverables, model health and licensing contracts.
+    /// </summary>
+    [JsonSourceGenerationOptions(
+        WriteIndented = true,
+        PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        UseStringEnumConverter = true)]
+    [JsonSerializable(typeof(SyncLinkProfile))]
+    [JsonSerializable(typeof(ParameterTableSnapshot))]
+    [JsonSerializable(typeof(ParameterDiffReport))]
+    [JsonSerializable(typeof(ParameterCommitReport))]
+    [JsonSerializable(typeof(DeliverablesExportPreset))]
+    [JsonSerializable(typeof(BatchDeliverablesSummary))]
+    [JsonSerializable(typeof(ScheduledExportJob))]
+    [JsonSerializable(typeof(WarningRuleset))]
+    [JsonSerializable(typeof(ModelHealthSnapshot))]
+    [JsonSerializable(typeof(GuardrailPolicy))]
+    [JsonSerializable(typeof(FamilyParameterReplacementRequest))]
+    [JsonSerializable(typeof(System.Collections.Generic.List<FamilyBatchFileResult>))]
+    [JsonSerializable(typeof(LicenseLeasePayload))]
+    [JsonSerializable(typeof(SignedLicenseLease))]
+    [JsonSerializable(typeof(ClockWatermarkState))]
+    [JsonSerializable(typeof(TrialState))]
+    [JsonSerializable(typeof(LicenseClientConfig))]
+    [JsonSerializable(typeof(LicenseStatus))]
+    public sealed partial class RevitOpsJsonContext : JsonSerializerContext
+    {
+    }
+}

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using RevitOps.Core.Models.Deliverables;
+using RevitOps.Core.Models.Licensing;
+using RevitOps.Core.Models.ModelHealth;
+using RevitOps.Core.Models.ParameterSync;
+
+namespace RevitOps.Core.Serialization
+{
+    /// <summary>
+    /// Source-generated <see cref="JsonSerializerContext"/> for the top-level DTOs that are written to
+    /// and read from JSON.
+    /// </summary>
+    [JsonSourceGenerationOptions(
+        WriteIndented = true,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+        UseStringEnumConverter = true)]
+    [JsonSerializable(typeof(SyncLinkProfile))]
+    [JsonSerializable(typeof(ParameterTableSnapshot))]
+    [JsonSerializable(typeof(ParameterDiffReport))]
+    [JsonSerializable(typeof(ParameterCommitReport))]
+    [JsonSerializable(typeof(DeliverablesExportPreset))]
+    [JsonSerializable(typeof(BatchDeliverablesSummary))]
+    [JsonSerializable(typeof(ScheduledExportJob))]
+    [JsonSerializable(typeof(WarningRuleset))]
+    [JsonSerializable(typeof(ModelHealthSnapshot))]
+    [JsonSerializable(typeof(GuardrailPolicy))]
+    [JsonSerializable(typeof(FamilyParameterReplacementRequest))]
+    [JsonSerializable(typeof(List<FamilyBatchFileResult>))]
+    [JsonSerializable(typeof(LicenseLeasePayload))]
+    [JsonSerializable(typeof(SignedLicenseLease))]
+    [JsonSerializable(typeof(ClockWatermarkState))]
+    [JsonSerializable(typeof(TrialState))]
+    [JsonSerializable(typeof(LicenseClientConfig))]
+    [JsonSerializable(typeof(LicenseStatus))]
+    public sealed partial class RevitOpsJsonContext : JsonSerializerContext
+    {
+    }
+}

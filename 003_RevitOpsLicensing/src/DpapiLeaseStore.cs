@@ -132,16 +132,16 @@ public sealed class DpapiLeaseStore
         if (trialState is null) throw new ArgumentNullException(nameof(trialState));
 
         var trialPayload = new LicenseLeasePayload(
-            LicenseId: "trial-30d",
-            CustomerId: "local-trial",
-            ProductCode: "TRIAL-30D",
+            LeaseId: "trial-30d",
+            TenantId: "local-trial",
+            LicenseKeyMasked: "TRIAL-30D",
             MachineHash: trialState.MachineHash,
             SeatType: SeatType.Floating,
             IssuedAtUtc: trialState.StartedAtUtc,
             ExpiresAtUtc: trialState.ExpiresAtUtc,
             ServerUtcNow: trialState.StartedAtUtc,
-            ServerId: "local-trial",
-            Features: new[] { "All" });
+            KeyId: "local-trial",
+            Entitlements: new[] { "All" });
 
         return ValidateAndAdvanceClock(trialPayload, clock, skewTolerance);
     }

@@ -9,6 +9,15 @@ using RevitOps.Core.Models.Licensing;
 
 namespace RevitOps.Licensing;
 
+public enum LeaseServerOutcome
+{
+    Success,
+    SeatPoolExhausted,
+    InvalidOrRevokedKey,
+    ServerUnreachable,
+    ServerError
+}
+
 public sealed record LicenseLeaseRequest(
     string LicenseKey,
     string MachineHash,

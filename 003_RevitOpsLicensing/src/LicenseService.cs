@@ -110,7 +110,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // The default transport is bound to the address known here; a saved address merged later
         // in InitializeAsync does not change it.
         _transport = transport ?? new FloatingLicenseClient(_config.LicenseServerBaseUrl);
-        _entitlementClient = entitlementClient ?? new AutodeskEntitlementClient();
+        _entitlementClient = entitlementClient ?? new AutodeskEntitlementClient(new System.Net.Http.HttpClient(), ownsHttpClient: true);
         _store = store ?? new DpapiLeaseStore();
         _verifier = verifier ?? new LeaseSignatureVerifier();
         _fingerprintProvider = fingerprintProvider ?? new MachineFingerprintProvider();
@@ -137,7 +137,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
     {
         get
         {
-            if (CurrentStatus.Mode != LicenseMode.ReadOnly)
+            if (CurrentStatus.Mode != LicenseMode.ReadOnlyAuditMode)
             {
                 return false;
             }
@@ -157,8 +157,8 @@ public sealed class LicenseService : ILicenseService, IDisposable
     public event EventHandler<LicenseStatus>? StatusChanged;
 
     /// <summary>
-    /// Every bit of the requested value must be enabled. Asking for WriteOperations | DesignIntent
-    /// while only WriteOperations is enabled returns false, and None always passes.
+    /// Every bit of the requested value must be enabled. Asking for ParameterSyncExport |
+    /// BatchDeliverables while only ParameterSyncExport is enabled returns false, and None always passes.
     /// </summary>
     public bool IsFeatureEnabled(ProductFeature feature)
     {
@@ -185,7 +185,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
             // Saved settings merge only when no key is configured. A non-blank current server
             // address and a positive current grace period win over the saved values.
             if (string.IsNullOrWhiteSpace(_config.StoredLicenseKey)
-                && _store.TryLoadConfig(out var savedConfig) == StoreLoadStatus.Success
+                && _store.TryLoadConfig(out var savedConfig) == StoreLoadStatus.Found
                 && savedConfig is not null)
             {
                 _config = _config with
@@ -201,7 +201,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
             }
 
             var leaseLoadStatus = _store.TryLoadLease(out var cachedLease);
-            if (leaseLoadStatus == StoreLoadStatus.Success && cachedLease is not null)
+            if (leaseLoadStatus == StoreLoadStatus.Found && cachedLease is not null)
             {
                 // Evaluating the cached lease before the network call lets an offline machine stay
                 // in grace mode if the server call fails.
@@ -326,7 +326,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         try
         {
             var existingStatus = _store.TryLoadTrialState(out var existingTrial);
-            if (existingStatus == StoreLoadStatus.Success && existingTrial is not null)
+            if (existingStatus == StoreLoadStatus.Found && existingTrial is not null)
             {
                 var evaluated = EvaluateTrialState(existingTrial);
                 return PublishStatus(evaluated);
@@ -352,14 +352,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
             // Remaining time equals the clamped length, for example 7 days for trialDays 7, while
             // the message still names the 30-day trial.
             return PublishStatus(new LicenseStatus(
-                LicenseMode.Trial,
+                LicenseMode.Trial30Day,
                 SeatType.Trial,
-                ProductFeature.WriteOperations
-                | ProductFeature.AtomicBackup
-                | ProductFeature.OneClickRollback
-                | ProductFeature.DesignIntent
-                | ProductFeature.GridBubblesAndLeaders
-                | ProductFeature.DrawingSheetCore,
+                ProductFeature.All,
                 state.ExpiresAtUtc,
                 state.ExpiresAtUtc - now,
                 false,
@@ -402,14 +397,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // one day from now, and remaining time equals the grace days, or 14 when that value is not
         // positive.
         return new LicenseStatus(
-            LicenseMode.Pro,
+            LicenseMode.FullLicensed,
             SeatType.Trial,
-            ProductFeature.WriteOperations
-            | ProductFeature.AtomicBackup
-            | ProductFeature.OneClickRollback
-            | ProductFeature.DesignIntent
-            | ProductFeature.GridBubblesAndLeaders
-            | ProductFeature.DrawingSheetCore,
+            ProductFeature.All,
             _clock.UtcNow.AddDays(1),
             TimeSpan.FromDays(_config.OfflineGraceDays > 0 ? _config.OfflineGraceDays : 14),
             false,
@@ -477,14 +467,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // Partial days round up with a floor of one: 2.1 days shows 3, and 0.2 days shows 1.
         var remainingDays = Math.Max(1, (int)Math.Ceiling(remaining.TotalDays));
         return new LicenseStatus(
-            LicenseMode.Trial,
+            LicenseMode.Trial30Day,
             SeatType.Trial,
-            ProductFeature.WriteOperations
-            | ProductFeature.AtomicBackup
-            | ProductFeature.OneClickRollback
-            | ProductFeature.DesignIntent
-            | ProductFeature.GridBubblesAndLeaders
-            | ProductFeature.DrawingSheetCore,
+            ProductFeature.All,
             trial.ExpiresAtUtc,
             remaining,
             false,
@@ -525,7 +510,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         try
         {
             LocalLeaseEvaluation? localEval = null;
-            if (_store.TryLoadLease(out var cachedLease) == StoreLoadStatus.Success && cachedLease is not null)
+            if (_store.TryLoadLease(out var cachedLease) == StoreLoadStatus.Found && cachedLease is not null)
             {
                 localEval = EvaluateLocalCachedLease(cachedLease);
             }
@@ -680,10 +665,10 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
         // Only a cached lease still in Grace mode overrides the server failure. A cached lease
         // that evaluates read-only is ignored in favour of the server's error text.
-        if (_store.TryLoadLease(out var cachedLease) == StoreLoadStatus.Success && cachedLease is not null)
+        if (_store.TryLoadLease(out var cachedLease) == StoreLoadStatus.Found && cachedLease is not null)
         {
             var localEval = EvaluateLocalCachedLease(cachedLease);
-            if (localEval.Status.Mode == LicenseMode.Grace)
+            if (localEval.Status.Mode == LicenseMode.OfflineGrace)
             {
                 return PublishStatus(localEval.Status);
             }
@@ -758,7 +743,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         var enabled = MapEntitlements(payload.Entitlements);
         var remaining = ComputeOfflineGraceRemaining(payload, now);
         return new LicenseStatus(
-            LicenseMode.Pro,
+            LicenseMode.FullLicensed,
             payload.SeatType,
             enabled,
             payload.ExpiresAtUtc,
@@ -827,7 +812,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         return new LocalLeaseEvaluation(
             payload,
             new LicenseStatus(
-                LicenseMode.Grace,
+                LicenseMode.OfflineGrace,
                 payload.SeatType,
                 enabled,
                 payload.ExpiresAtUtc,
@@ -876,24 +861,19 @@ public sealed class LicenseService : ILicenseService, IDisposable
         new(licenseKey, MachineHash, _productVersion);
 
     /// <summary>
-    /// A null or empty list grants the full feature set. Otherwise the base three features are
-    /// always granted and each recognized name adds its flag. Example: DesignIntent plus an unknown
-    /// name gives the base three plus DesignIntent, while a list of blanks gives only the base
-    /// three.
+    /// A null or empty list grants the full feature set. Otherwise the read-only features are
+    /// always granted and each recognized name adds its flag. Example: BatchDeliverables plus an
+    /// unknown name gives the read-only features plus BatchDeliverables, while a list of blanks gives
+    /// only the read-only features.
     /// </summary>
     private static ProductFeature MapEntitlements(System.Collections.Generic.IReadOnlyList<string>? entitlements)
     {
         if (entitlements is null || entitlements.Count == 0)
         {
-            return ProductFeature.WriteOperations
-                   | ProductFeature.AtomicBackup
-                   | ProductFeature.OneClickRollback
-                   | ProductFeature.DesignIntent
-                   | ProductFeature.GridBubblesAndLeaders
-                   | ProductFeature.DrawingSheetCore;
+            return ProductFeature.All;
         }
 
-        var features = ProductFeature.WriteOperations | ProductFeature.AtomicBackup | ProductFeature.OneClickRollback;
+        var features = ProductFeature.AllReadOnly;
         foreach (var entitlement in entitlements)
         {
             if (string.IsNullOrWhiteSpace(entitlement))
@@ -906,12 +886,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
             if (string.Equals(entitlement, "*", StringComparison.Ordinal)
                 || string.Equals(entitlement, "All", StringComparison.OrdinalIgnoreCase))
             {
-                return ProductFeature.WriteOperations
-                       | ProductFeature.AtomicBackup
-                       | ProductFeature.OneClickRollback
-                       | ProductFeature.DesignIntent
-                       | ProductFeature.GridBubblesAndLeaders
-                       | ProductFeature.DrawingSheetCore;
+                return ProductFeature.All;
             }
 
             // Enum.TryParse matches names case-insensitively and also accepts comma-separated
@@ -926,14 +901,14 @@ public sealed class LicenseService : ILicenseService, IDisposable
     }
 
     /// <summary>
-    /// Read-only still carries WriteOperations, AtomicBackup and OneClickRollback, with no expiry
+    /// Read-only still carries the AllReadOnly features (export and audit), with no expiry
     /// and no remaining time.
     /// </summary>
     private static LicenseStatus CreateReadOnlyStatus(string message, SeatType seatType, bool clockRollbackDetected = false) =>
         new(
-            LicenseMode.ReadOnly,
+            LicenseMode.ReadOnlyAuditMode,
             seatType,
-            ProductFeature.WriteOperations | ProductFeature.AtomicBackup | ProductFeature.OneClickRollback,
+            ProductFeature.AllReadOnly,
             null,
             null,
             clockRollbackDetected,
@@ -969,7 +944,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
     {
         var shouldRun = !_disposed
                         && !string.IsNullOrWhiteSpace(_config.StoredLicenseKey)
-                        && status.Mode is LicenseMode.Pro or LicenseMode.Grace;
+                        && status.Mode is LicenseMode.FullLicensed or LicenseMode.OfflineGrace;
 
         lock (_timerSync)
         {

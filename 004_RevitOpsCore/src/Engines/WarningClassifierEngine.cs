@@ -120,13 +120,13 @@ namespace RevitOps.Core.Engines
 
             // Default unmatched warning.
             return new TriagedWarning(
-                warningGuid: warning.WarningGuid ?? string.Empty,
-                description: description,
-                severity: effectiveRuleset.DefaultSeverity,
-                triageRuleName: null,
-                recommendedAction: null,
-                failingElementIds: warning.FailingElementIds ?? Array.Empty<long>(),
-                additionalElementIds: warning.AdditionalElementIds ?? Array.Empty<long>());
+                WarningGuid: warning.WarningGuid ?? string.Empty,
+                Description: description,
+                Severity: effectiveRuleset.DefaultSeverity,
+                MatchedRuleName: null,
+                RecommendedAction: null,
+                FailingElementIds: warning.FailingElementIds ?? Array.Empty<long>(),
+                AdditionalElementIds: warning.AdditionalElementIds ?? Array.Empty<long>());
         }
 
         private static bool ContainsIgnoreCase(string source, string value)
@@ -152,124 +152,124 @@ namespace RevitOps.Core.Engines
             {
                 // --- CRITICAL ---
                 new WarningRule(
-                    ruleName: "Duplicate Identical Instances",
-                    warningGuid: "6e1efefe-c8e0-483d-8482-150b9f1b21a5",
-                    descriptionContains: "identical instances in the same place",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Isolate elements in 3D QA view and delete duplicate instances to prevent double-counting in schedules."),
+                    RuleName: "Duplicate Identical Instances",
+                    WarningGuid: "6e1efefe-c8e0-483d-8482-150b9f1b21a5",
+                    DescriptionContains: "identical instances in the same place",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Isolate elements in 3D QA view and delete duplicate instances to prevent double-counting in schedules."),
 
                 new WarningRule(
-                    ruleName: "Room Separation Lines Overlap",
-                    descriptionContains: "room separation lines overlap",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Trim or delete overlapping room separation lines to stabilize room boundary calculations."),
+                    RuleName: "Room Separation Lines Overlap",
+                    DescriptionContains: "room separation lines overlap",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Trim or delete overlapping room separation lines to stabilize room boundary calculations."),
 
                 new WarningRule(
-                    ruleName: "Unenclosed Room",
-                    descriptionContains: "not in a properly enclosed region",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Close bounding walls or add room separation lines so room area and volume compute accurately."),
+                    RuleName: "Unenclosed Room",
+                    DescriptionContains: "not in a properly enclosed region",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Close bounding walls or add room separation lines so room area and volume compute accurately."),
 
                 new WarningRule(
-                    ruleName: "Multiple Rooms in Same Enclosed Region",
-                    descriptionContains: "multiple rooms are in the same enclosed region",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Remove redundant room elements or add room separation lines between distinct spaces."),
+                    RuleName: "Multiple Rooms in Same Enclosed Region",
+                    DescriptionContains: "multiple rooms are in the same enclosed region",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Remove redundant room elements or add room separation lines between distinct spaces."),
 
                 new WarningRule(
-                    ruleName: "Highlighted Floors Overlap",
-                    descriptionContains: "highlighted floors overlap",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Edit floor sketch boundaries or join geometry to eliminate overlapping floor slabs."),
+                    RuleName: "Highlighted Floors Overlap",
+                    DescriptionContains: "highlighted floors overlap",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Edit floor sketch boundaries or join geometry to eliminate overlapping floor slabs."),
 
                 new WarningRule(
-                    ruleName: "Wall and Floor Overlap",
-                    descriptionContains: "wall and floor overlap",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Adjust wall base/top offsets or join geometry cleanly with the intersecting slab."),
+                    RuleName: "Wall and Floor Overlap",
+                    DescriptionContains: "wall and floor overlap",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Adjust wall base/top offsets or join geometry cleanly with the intersecting slab."),
 
                 new WarningRule(
-                    ruleName: "Highlighted Walls and Floors Overlap",
-                    descriptionContains: "floor overlap",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Resolve conflicting wall/floor boundaries to prevent geometry regeneration slowdowns."),
+                    RuleName: "Highlighted Walls and Floors Overlap",
+                    DescriptionContains: "floor overlap",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Resolve conflicting wall/floor boundaries to prevent geometry regeneration slowdowns."),
 
                 new WarningRule(
-                    ruleName: "Analytical Model Disconnect",
-                    descriptionContains: "analytical",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Inspect structural analytical nodes and reconnect disconnected analytical members."),
+                    RuleName: "Analytical Model Disconnect",
+                    DescriptionContains: "analytical",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Inspect structural analytical nodes and reconnect disconnected analytical members."),
 
                 new WarningRule(
-                    ruleName: "Circular Chain of References",
-                    descriptionContains: "circular chain of references",
-                    severity: WarningSeverity.Critical,
-                    recommendedAction: "Break cyclic constraints or host dependencies immediately to prevent model corruption."),
+                    RuleName: "Circular Chain of References",
+                    DescriptionContains: "circular chain of references",
+                    Severity: WarningSeverity.Critical,
+                    RecommendedAction: "Break cyclic constraints or host dependencies immediately to prevent model corruption."),
 
                 // --- MODERATE ---
                 new WarningRule(
-                    ruleName: "Element Slightly Off Axis",
-                    descriptionContains: "slightly off axis",
-                    severity: WarningSeverity.Moderate,
-                    recommendedAction: "Align element to orthogonal grids/reference planes to avoid dimensioning and join errors."),
+                    RuleName: "Element Slightly Off Axis",
+                    DescriptionContains: "slightly off axis",
+                    Severity: WarningSeverity.Moderate,
+                    RecommendedAction: "Align element to orthogonal grids/reference planes to avoid dimensioning and join errors."),
 
                 new WarningRule(
-                    ruleName: "Highlighted Walls Overlap",
-                    warningGuid: "b4176cef-6086-45a8-a066-c3fd424c9412",
-                    descriptionContains: "highlighted walls overlap",
-                    severity: WarningSeverity.Moderate,
-                    recommendedAction: "Use Cut Geometry, embed wall cleanly, or shorten overlapping wall segments."),
+                    RuleName: "Highlighted Walls Overlap",
+                    WarningGuid: "b4176cef-6086-45a8-a066-c3fd424c9412",
+                    DescriptionContains: "highlighted walls overlap",
+                    Severity: WarningSeverity.Moderate,
+                    RecommendedAction: "Use Cut Geometry, embed wall cleanly, or shorten overlapping wall segments."),
 
                 new WarningRule(
-                    ruleName: "Highlighted Lines Overlap",
-                    descriptionContains: "highlighted lines overlap",
-                    severity: WarningSeverity.Moderate,
-                    recommendedAction: "Consolidate or remove coincident sketch/model lines."),
+                    RuleName: "Highlighted Lines Overlap",
+                    DescriptionContains: "highlighted lines overlap",
+                    Severity: WarningSeverity.Moderate,
+                    RecommendedAction: "Consolidate or remove coincident sketch/model lines."),
 
                 new WarningRule(
-                    ruleName: "Area Separation Lines Overlap",
-                    descriptionContains: "area separation lines overlap",
-                    severity: WarningSeverity.Moderate,
-                    recommendedAction: "Remove overlapping area boundary lines to ensure consistent area plans."),
+                    RuleName: "Area Separation Lines Overlap",
+                    DescriptionContains: "area separation lines overlap",
+                    Severity: WarningSeverity.Moderate,
+                    RecommendedAction: "Remove overlapping area boundary lines to ensure consistent area plans."),
 
                 // --- BENIGN ---
                 new WarningRule(
-                    ruleName: "Duplicate Mark Value",
-                    descriptionContains: "duplicate \"mark\" values",
-                    severity: WarningSeverity.Benign,
-                    recommendedAction: "Renumber Mark parameter via RevitOps Excel Sync if unique asset IDs are required."),
+                    RuleName: "Duplicate Mark Value",
+                    DescriptionContains: "duplicate \"mark\" values",
+                    Severity: WarningSeverity.Benign,
+                    RecommendedAction: "Renumber Mark parameter via RevitOps Excel Sync if unique asset IDs are required."),
 
                 new WarningRule(
-                    ruleName: "Duplicate Mark Value (Single Quote)",
-                    descriptionContains: "duplicate 'mark' values",
-                    severity: WarningSeverity.Benign,
-                    recommendedAction: "Renumber Mark parameter via RevitOps Excel Sync if unique asset IDs are required."),
+                    RuleName: "Duplicate Mark Value (Single Quote)",
+                    DescriptionContains: "duplicate 'mark' values",
+                    Severity: WarningSeverity.Benign,
+                    RecommendedAction: "Renumber Mark parameter via RevitOps Excel Sync if unique asset IDs are required."),
 
                 new WarningRule(
-                    ruleName: "Duplicate Type Mark Value",
-                    descriptionContains: "duplicate \"type mark\" values",
-                    severity: WarningSeverity.Benign,
-                    recommendedAction: "Review Type Mark schedule when preparing construction documentation."),
+                    RuleName: "Duplicate Type Mark Value",
+                    DescriptionContains: "duplicate \"type mark\" values",
+                    Severity: WarningSeverity.Benign,
+                    RecommendedAction: "Review Type Mark schedule when preparing construction documentation."),
 
                 new WarningRule(
-                    ruleName: "Tag Outside Host",
-                    descriptionContains: "tag is outside",
-                    severity: WarningSeverity.Benign,
-                    recommendedAction: "Move tag back inside its host room/space or enable a leader line."),
+                    RuleName: "Tag Outside Host",
+                    DescriptionContains: "tag is outside",
+                    Severity: WarningSeverity.Benign,
+                    RecommendedAction: "Move tag back inside its host room/space or enable a leader line."),
 
                 new WarningRule(
-                    ruleName: "Element Outside Host",
-                    descriptionContains: "outside of its host",
-                    severity: WarningSeverity.Benign,
-                    recommendedAction: "Adjust annotation or hosted tag placement relative to its host element.")
+                    RuleName: "Element Outside Host",
+                    DescriptionContains: "outside of its host",
+                    Severity: WarningSeverity.Benign,
+                    RecommendedAction: "Adjust annotation or hosted tag placement relative to its host element.")
             };
 
             // Under this ruleset, warnings that match no rule come out Moderate.
             return new WarningRuleset(
-                id: DefaultRulesetId,
-                name: "AEC Standard Warning Triage Ruleset",
-                defaultSeverity: WarningSeverity.Moderate,
-                rules: rules);
+                RulesetId: DefaultRulesetId,
+                Name: "AEC Standard Warning Triage Ruleset",
+                DefaultSeverity: WarningSeverity.Moderate,
+                Rules: rules);
         }
 
         /// <summary>
@@ -281,13 +281,13 @@ namespace RevitOps.Core.Engines
         private static TriagedWarning BuildTriagedWarning(RawRevitWarning warning, WarningRule rule)
         {
             return new TriagedWarning(
-                warningGuid: warning.WarningGuid ?? string.Empty,
-                description: warning.Description ?? string.Empty,
-                severity: rule.Severity,
-                triageRuleName: rule.RuleName,
-                recommendedAction: rule.RecommendedAction,
-                failingElementIds: warning.FailingElementIds ?? Array.Empty<long>(),
-                additionalElementIds: warning.AdditionalElementIds ?? Array.Empty<long>());
+                WarningGuid: warning.WarningGuid ?? string.Empty,
+                Description: warning.Description ?? string.Empty,
+                Severity: rule.Severity,
+                MatchedRuleName: rule.RuleName,
+                RecommendedAction: rule.RecommendedAction,
+                FailingElementIds: warning.FailingElementIds ?? Array.Empty<long>(),
+                AdditionalElementIds: warning.AdditionalElementIds ?? Array.Empty<long>());
         }
 
         /// <summary>

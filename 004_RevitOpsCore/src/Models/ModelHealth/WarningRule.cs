@@ -3,7 +3,7 @@ namespace RevitOps.Core.Models.ModelHealth;
 /// <summary>One rule inside a ruleset.</summary>
 public sealed record WarningRule(
     string RuleName,
-    string WarningGuid,
     string DescriptionContains,
     WarningSeverity Severity,
-    string RecommendedAction);
+    string RecommendedAction,
+    string? WarningGuid = null);

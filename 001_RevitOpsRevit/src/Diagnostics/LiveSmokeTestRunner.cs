@@ -122,7 +122,7 @@ internal sealed class LiveSmokeTestRunner
             // unwrapped.
             var status = licenseService.InitializeAsync().GetAwaiter().GetResult();
             report["licenseMode"] = status.Mode.ToString();
-            report["licenseAuditAllowed"] = licenseService.IsFeatureEnabled(ProductFeature.FastParameterAudit);
+            report["licenseAuditAllowed"] = licenseService.IsFeatureEnabled(ProductFeature.ParameterSyncExport);
 
             // 2. Instantiate & Apply themes to all primary module Windows in WPF
             var wpfCheck = new Dictionary<string, bool>();
@@ -165,7 +165,8 @@ internal sealed class LiveSmokeTestRunner
                     targetSource.Id,
                     targetSource.DisplayName,
                     true,
-                    true);
+                    true,
+                    Array.Empty<string>());
 
                 var tempFolder = Path.Combine(Path.GetTempPath(), "RevitOps_LiveSmoke");
                 Directory.CreateDirectory(tempFolder);

@@ -627,9 +627,9 @@ namespace RevitOps.Revit.Diagnostics
                           ?? snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.Text);
             var readOnlyCol = snapshot.Columns.FirstOrDefault(c => c.IsReadOnly && (c.ParameterName.Equals("Area", StringComparison.OrdinalIgnoreCase) || c.ParameterName.Equals("Volume", StringComparison.OrdinalIgnoreCase) || c.ParameterName.IndexOf("Area", StringComparison.OrdinalIgnoreCase) >= 0 || c.ParameterName.IndexOf("Fläche", StringComparison.OrdinalIgnoreCase) >= 0 || c.ParameterName.IndexOf("面積", StringComparison.OrdinalIgnoreCase) >= 0))
                           ?? snapshot.Columns.FirstOrDefault(c => c.IsReadOnly);
-            var numberCol = snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && !c.IsTypeParameter && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.Number)
-                          ?? snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.Number)
-                          ?? snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.Integer);
+            var numberCol = snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && !c.IsTypeParameter && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.RealNumber)
+                          ?? snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.RealNumber)
+                          ?? snapshot.Columns.FirstOrDefault(c => !c.IsReadOnly && c.ValueType == RevitOps.Core.Models.ParameterSync.ParameterValueType.WholeNumber);
 
             // --- Inject edits directly into the exported workbook's data rows (deterministic; no UI automation) ---
             string? approvedParamName = null;
@@ -717,7 +717,7 @@ namespace RevitOps.Revit.Diagnostics
             }
 
             int readOnlyCaught = diffReport.Items.Count(i => i.ValidationStatus == RevitOps.Core.Models.ParameterSync.DiffValidationStatus.ReadOnly && !i.IsApproved);
-            int typeMismatchCaught = diffReport.Items.Count(i => (i.ValidationStatus == RevitOps.Core.Models.ParameterSync.DiffValidationStatus.TypeMismatch || i.ValidationStatus == RevitOps.Core.Models.ParameterSync.DiffValidationStatus.UnparseableValue) && !i.IsApproved);
+            int typeMismatchCaught = diffReport.Items.Count(i => (i.ValidationStatus == RevitOps.Core.Models.ParameterSync.DiffValidationStatus.TypeMismatch || i.ValidationStatus == RevitOps.Core.Models.ParameterSync.DiffValidationStatus.UnitParseError) && !i.IsApproved);
             int validCount = diffReport.ValidChangeCount;
             int approvedCount = diffReport.Items.Count(i => i.IsApproved);
 
@@ -810,7 +810,7 @@ namespace RevitOps.Revit.Diagnostics
                 diffApprovedCount = approvedCount,
                 diffBlockedCount = diffReport.BlockedCount,
                 diffUnchangedCount = diffReport.UnchangedCount,
-                diffSampleItems = diffReport.Items.Where(i => i.ValidationStatus != RevitOps.Core.Models.ParameterSync.DiffValidationStatus.Valid).Take(12).Select(i => new { i.ElementId, i.ParameterName, i.OldValue, i.NewValue, status = i.ValidationStatus.ToString(), i.IsApproved, i.ValidationMessage }).ToList(),
+                diffSampleItems = diffReport.Items.Where(i => i.ValidationStatus != RevitOps.Core.Models.ParameterSync.DiffValidationStatus.Ok).Take(12).Select(i => new { i.ElementId, i.ParameterName, i.OldValue, i.NewValue, status = i.ValidationStatus.ToString(), i.IsApproved, i.ValidationMessage }).ToList(),
                 // commit
                 committedApplied = commitReport.TotalApplied,
                 committedFailed = commitReport.TotalFailed,
@@ -1281,7 +1281,7 @@ namespace RevitOps.Revit.Diagnostics
             // Isolated lease store per run, in a randomly named folder.
             string isolatedStoreDir = Path.Combine(outputDir, "DpapiStore_" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(isolatedStoreDir);
-            var store = new RevitOps.Licensing.DpapiLeaseStore(isolatedStoreDir, userSecret: null);
+            var store = new RevitOps.Licensing.DpapiLeaseStore(isolatedStoreDir, additionalEntropy: null);
 
             var uiPngs = new Dictionary<string, string>();
 
@@ -1297,20 +1297,20 @@ namespace RevitOps.Revit.Diagnostics
                 }, ct).ConfigureAwait(false);
             }
 
-            var cfg = new RevitOps.Core.Models.Licensing.LicenseClientConfig(serverUrl, null, GracePeriodDays: 14, OfflineGraceDays: 15);
-            using var licSvc = new RevitOps.Licensing.LicenseService(cfg, transport: null, leaseStore: store);
+            var cfg = new RevitOps.Core.Models.Licensing.LicenseClientConfig(serverUrl, null, OfflineGraceDays: 14);
+            using var licSvc = new RevitOps.Licensing.LicenseService(cfg, transport: null, store: store);
 
             var initStatus = await licSvc.InitializeAsync(ct).ConfigureAwait(false);
-            bool readOnlyAuditOk = initStatus.Mode == RevitOps.Core.Models.Licensing.LicenseMode.ReadOnlyAudit
+            bool readOnlyAuditOk = initStatus.Mode == RevitOps.Core.Models.Licensing.LicenseMode.ReadOnlyAuditMode
                 && licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.ModelHealthAudit)
-                && licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.ExcelSync)
-                && !licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.BatchRfaProcessing)
-                && !licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.AutomatedDeliverables);
+                && licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.ParameterSyncExport)
+                && !licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.BatchFamilyProcessor)
+                && !licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.BatchDeliverables);
             await CaptureLicenseTab(licSvc, "m4_license_readonly_dark", RevitOps.Revit.UI.Themes.AppTheme.Dark).ConfigureAwait(false);
 
             var trialStatus = await licSvc.StartTrialAsync(30, ct).ConfigureAwait(false);
-            bool trialOk = trialStatus.Mode == RevitOps.Core.Models.Licensing.LicenseMode.EnterpriseTrial
-                && licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.EnterpriseBundle);
+            bool trialOk = trialStatus.Mode == RevitOps.Core.Models.Licensing.LicenseMode.Trial30Day
+                && licSvc.IsFeatureEnabled(RevitOps.Core.Models.Licensing.ProductFeature.All);
             await CaptureLicenseTab(licSvc, "m4_license_trial_dark", RevitOps.Revit.UI.Themes.AppTheme.Dark).ConfigureAwait(false);
             await CaptureLicenseTab(licSvc, "m4_license_trial_light", RevitOps.Revit.UI.Themes.AppTheme.Light).ConfigureAwait(false);
 
@@ -1326,10 +1326,12 @@ namespace RevitOps.Revit.Diagnostics
                 await CaptureLicenseTab(licSvc, "m4_license_floating_dark", RevitOps.Revit.UI.Themes.AppTheme.Dark).ConfigureAwait(false);
                 await CaptureLicenseTab(licSvc, "m4_license_floating_light", RevitOps.Revit.UI.Themes.AppTheme.Light).ConfigureAwait(false);
 
-                // Force offline grace: point a second service at an unreachable server but share the same isolated lease store
-                var offlineCfg = new RevitOps.Core.Models.Licensing.LicenseClientConfig("https://127.0.0.1:1", testLicenseKey, GracePeriodDays: 14, OfflineGraceDays: 15);
-                var offlineTransport = new RevitOps.Licensing.FloatingLicenseClient("https://127.0.0.1:1", TimeSpan.FromSeconds(2));
-                using var offlineSvc = new RevitOps.Licensing.LicenseService(offlineCfg, transport: offlineTransport, leaseStore: store);
+                // Force offline grace: point a second service at the configured licence server with a short
+                // timeout, sharing the same isolated lease store
+                string offlineUrl = Environment.GetEnvironmentVariable("MINONOR_LICENSE_URL") ?? Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL") ?? "https://license-server.example";
+                var offlineCfg = new RevitOps.Core.Models.Licensing.LicenseClientConfig(offlineUrl, testLicenseKey, OfflineGraceDays: 14);
+                var offlineTransport = new RevitOps.Licensing.FloatingLicenseClient(offlineUrl, TimeSpan.FromSeconds(2));
+                using var offlineSvc = new RevitOps.Licensing.LicenseService(offlineCfg, transport: offlineTransport, store: store);
                 offlineGraceStatus = await offlineSvc.InitializeAsync(ct).ConfigureAwait(false);
                 await CaptureLicenseTab(offlineSvc, "m4_license_offline_grace_dark", RevitOps.Revit.UI.Themes.AppTheme.Dark).ConfigureAwait(false);
 
@@ -1470,9 +1472,9 @@ namespace RevitOps.Revit.Diagnostics
             }
 
             public LicenseStatus CurrentStatus { get; } = new LicenseStatus(
-                LicenseMode.Licensed,
+                LicenseMode.FullLicensed,
                 SeatType.Floating,
-                ProductFeature.EnterpriseBundle,
+                ProductFeature.All,
                 DateTimeOffset.UtcNow.AddDays(14),
                 TimeSpan.FromDays(14),
                 false,

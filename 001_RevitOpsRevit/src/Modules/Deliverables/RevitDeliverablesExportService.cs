@@ -295,11 +295,11 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
         // IFC.
         return new BatchDeliverablesSummary(
             StartedAtUtc: startedAtUtc,
-            FinishedAtUtc: finishedAtUtc,
+            CompletedAtUtc: finishedAtUtc,
             PresetName: string.IsNullOrWhiteSpace(preset.Name) ? "Custom Batch" : preset.Name,
             OutputDirectory: outputDir,
-            SuccessfulItems: successful,
-            FailedItems: failed,
+            TotalSucceeded: successful,
+            TotalFailed: failed,
             Results: results);
     }
 
@@ -462,10 +462,10 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
                         SheetName: combinedBaseName,
                         Format: DeliverableFormat.Pdf,
                         Succeeded: success,
-                        ActualOutputPath: expectedPath,
-                        PaperInfo: paperInfo,
-                        StatusMessage: statusMessage,
-                        Warnings: warnings);
+                        OutputFilePath: expectedPath,
+                        DetectedPaperInfo: paperInfo,
+                        Message: statusMessage,
+                        SuppressedWarnings: warnings);
                 }
                 catch (Exception ex)
                 {
@@ -527,12 +527,12 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
                         SheetName: sheet.SheetName,
                         Format: DeliverableFormat.Pdf,
                         Succeeded: success,
-                        ActualOutputPath: outputPath,
-                        PaperInfo: paperInfo,
-                        StatusMessage: success
+                        OutputFilePath: outputPath,
+                        DetectedPaperInfo: paperInfo,
+                        Message: success
                             ? (warnings.Count > 0 ? $"Exported PDF with {warnings.Count} warning(s)." : "Exported PDF successfully.")
                             : "Revit returned false during PDF export.",
-                        Warnings: warnings);
+                        SuppressedWarnings: warnings);
                 }
                 catch (Exception ex)
                 {
@@ -598,12 +598,12 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
                         SheetName: sheet.SheetName,
                         Format: DeliverableFormat.Dwg,
                         Succeeded: success,
-                        ActualOutputPath: outputPath,
-                        PaperInfo: paperInfo,
-                        StatusMessage: success
+                        OutputFilePath: outputPath,
+                        DetectedPaperInfo: paperInfo,
+                        Message: success
                             ? (warnings.Count > 0 ? $"Exported DWG with {warnings.Count} warning(s)." : "Exported DWG successfully.")
                             : "Revit returned false during DWG export.",
-                        Warnings: warnings);
+                        SuppressedWarnings: warnings);
                 }
                 catch (Exception ex)
                 {
@@ -644,12 +644,12 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
 
             return ExecuteWithDialogSuppression(revitCtx.UiApplication, preset.SuppressNonFatalWarnings, warnings, () =>
             {
-                // suppressAllErrors is always true here, while non-fatal warnings follow the
+                // attemptResolveErrors is always true here, while non-fatal warnings follow the
                 // preset. Its SuppressedWarnings and CapturedErrors are read back after the
                 // export.
                 var failuresPreprocessor = new BatchFailuresPreprocessor(
-                    suppressNonFatalWarnings: preset.SuppressNonFatalWarnings,
-                    suppressAllErrors: true);
+                    suppressWarnings: preset.SuppressNonFatalWarnings,
+                    attemptResolveErrors: true);
 
                 // The export runs inside a transaction that is rolled back whenever it is still
                 // started afterwards, so model changes made while exporting are discarded.
@@ -693,10 +693,10 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
                         SheetName: doc.Title,
                         Format: DeliverableFormat.Ifc,
                         Succeeded: success,
-                        ActualOutputPath: expectedPath,
-                        PaperInfo: $"IFC ({ifcOptions.FileVersion})",
-                        StatusMessage: statusMessage,
-                        Warnings: warnings);
+                        OutputFilePath: expectedPath,
+                        DetectedPaperInfo: $"IFC ({ifcOptions.FileVersion})",
+                        Message: statusMessage,
+                        SuppressedWarnings: warnings);
                 }
                 catch (Exception ex)
                 {
@@ -861,7 +861,7 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
 
             rows.Add(new SheetMetadata(
                 SheetId: sheet.Id.Value,
-                SheetUniqueId: sheet.UniqueId,
+                UniqueId: sheet.UniqueId,
                 SheetNumber: sheetNumber,
                 SheetName: title,
                 Revision: revision,
@@ -874,7 +874,7 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
                 HeightMm: paper.HeightMm,
                 DetectedPaperSize: paper.PaperFormatName,
                 IsLandscape: paper.IsLandscape,
-                CustomParameters: customTokens));
+                CustomTokens: customTokens));
         }
 
         return rows;

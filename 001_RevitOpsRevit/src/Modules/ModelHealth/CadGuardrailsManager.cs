@@ -114,15 +114,15 @@ public sealed class CadGuardrailsManager : IDisposable
         // primitives alongside a deletion before it counts as an explode.
         return new GuardrailPolicy(
             PolicyId: DefaultPolicyId,
-            PolicyName: "Firm Default CAD Guardrails",
+            Name: "Firm Default CAD Guardrails",
             Enabled: true,
             OnCadFullExplode: GuardrailAction.Warn,
             OnDuplicateCadImport: GuardrailAction.Warn,
             ExplodeBurstElementThreshold: 250,
             LogViolationsLocally: true,
             OnNonStandardFamilyLoad: GuardrailAction.Warn,
-            AllowedFamilyPatterns: null,
-            MaxFamilySizeBytes: 15L * 1024 * 1024);
+            FamilyNameAllowedRegex: null,
+            MaxFamilyFileSizeBytes: 15L * 1024 * 1024);
     }
 
     /// <summary>
@@ -293,7 +293,7 @@ public sealed class CadGuardrailsManager : IDisposable
 
         // Licensing is checked only when a license service was supplied; without one, the policy's
         // Enabled flag alone decides.
-        if (_licenseService is not null && !_licenseService.IsFeatureEnabled(ProductFeature.ModelHealth))
+        if (_licenseService is not null && !_licenseService.IsFeatureEnabled(ProductFeature.GuardrailsLite))
             return false;
 
         return true;

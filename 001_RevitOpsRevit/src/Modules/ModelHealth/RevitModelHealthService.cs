@@ -145,8 +145,8 @@ public sealed class RevitModelHealthService : IModelHealthService
             // The three severity counts need not add up to TotalWarningCount if the classifier
             // produces any other severity value.
             int criticalCount = triaged.Count(static w => w.Severity == WarningSeverity.Critical);
-            int warningCount = triaged.Count(static w => w.Severity == WarningSeverity.Warning);
-            int infoCount = triaged.Count(static w => w.Severity == WarningSeverity.Info);
+            int warningCount = triaged.Count(static w => w.Severity == WarningSeverity.Moderate);
+            int infoCount = triaged.Count(static w => w.Severity == WarningSeverity.Benign);
 
             var importInstances = new FilteredElementCollector(doc)
                 .OfClass(typeof(ImportInstance))
@@ -172,13 +172,13 @@ public sealed class RevitModelHealthService : IModelHealthService
             return new ModelHealthSnapshot(
                 CapturedAtUtc: DateTimeOffset.UtcNow,
                 DocumentTitle: doc.Title,
-                RevitVersionNumber: revitCtx.RevitVersionNumber,
-                TotalWarningCount: triaged.Count,
-                CriticalWarningCount: criticalCount,
-                WarningSeverityCount: warningCount,
-                InfoWarningCount: infoCount,
-                CadImportCount: cadImportCount,
-                LinkedImportCount: linkedImportCount,
+                RevitVersion: revitCtx.RevitVersionNumber,
+                TotalWarnings: triaged.Count,
+                CriticalWarnings: criticalCount,
+                ModerateWarnings: warningCount,
+                BenignWarnings: infoCount,
+                ImportedCadCount: cadImportCount,
+                LinkedCadCount: linkedImportCount,
                 UnplacedRoomCount: unplacedRoomCount,
                 OversizedFamilyCount: oversized.Count,
                 OversizedFamilyThresholdBytes: DefaultOversizedFamilyThresholdBytes,
@@ -422,7 +422,7 @@ public sealed class RevitModelHealthService : IModelHealthService
 
         // The license check runs before any path checks, so an unlicensed caller gets
         // UnauthorizedAccessException even for a bad folder.
-        if (!_licenseService.IsFeatureEnabled(ProductFeature.ModelHealthBatchProcessor))
+        if (!_licenseService.IsFeatureEnabled(ProductFeature.BatchFamilyProcessor))
         {
             throw new UnauthorizedAccessException(
                 "Batch Family Shared-Parameter Processor requires an active RevitOps commercial license.");

@@ -336,7 +336,7 @@ public sealed class RevitParameterSyncService : IParameterSyncService
 
         // Guard: commit writes back to Revit, so require the ModelCommit entitlement
         // before opening a Revit transaction.
-        if (!_licenseService.IsFeatureEnabled(ProductFeature.ModelCommit))
+        if (!_licenseService.IsFeatureEnabled(ProductFeature.ParameterSyncCommit))
         {
             throw new InvalidOperationException(
                 "RevitOps is running in Read-Only Audit Mode. Activate a valid license to " +
@@ -345,7 +345,7 @@ public sealed class RevitParameterSyncService : IParameterSyncService
 
         // Identify approved items
         List<ParameterDiffItem> approvedItems = diffReport.Items
-            .Where(i => i.IsApproved && i.ValidationStatus == DiffValidationStatus.Matched)
+            .Where(i => i.IsApproved && i.ValidationStatus == DiffValidationStatus.Ok)
             .ToList();
 
         // The timestamp is taken once, before any model work, and is shared by the empty report
@@ -377,7 +377,7 @@ public sealed class RevitParameterSyncService : IParameterSyncService
         TransactionOutcome<(string DocumentTitle, IReadOnlyList<ParameterCommitEntry> Entries)> applyOutcome =
             await _dispatcher.DispatchInTransactionAsync(
                 transactionName: CommitTransactionName,
-                work: context =>
+                func: context =>
                 {
                     Document doc = ((RevitExecutionContext)context).RequireActiveDocument();
                     // Each approved item yields exactly one entry, in list order.
@@ -396,7 +396,7 @@ public sealed class RevitParameterSyncService : IParameterSyncService
                     // reachable there.
                     return (DocumentTitle: doc.Title, Entries: (IReadOnlyList<ParameterCommitEntry>)entries);
                 },
-                disableWarningSuppression: false,
+                suppressNonFatalWarnings: true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
         string finalDocTitle;
@@ -765,11 +765,11 @@ public sealed class RevitParameterSyncService : IParameterSyncService
                         return ParameterValueType.YesNo;
                     }
 
-                    return ParameterValueType.Integer;
+                    return ParameterValueType.WholeNumber;
                 }
 
             case StorageType.Double:
-                return ParameterValueType.Double;
+                return ParameterValueType.RealNumber;
 
             case StorageType.ElementId:
                 return ParameterValueType.ElementId;

@@ -93,7 +93,7 @@ namespace RevitOps.Revit.UI.ViewModels
         /// </summary>
         public void RefreshLicenseState()
         {
-            IsLicensed = _licenseService.IsFeatureEnabled(Core.Models.Licensing.ProductFeature.SelrodexFamilyBatchProcessor);
+            IsLicensed = _licenseService.IsFeatureEnabled(Core.Models.Licensing.ProductFeature.BatchFamilyProcessor);
             LicenseBannerText = IsLicensed
                 ? "Licensed — Headless Background .rfa Processor Active"
                 : "Read-Only Audit Mode — Activate a RevitOps license to run Batch Family Processor";

@@ -59,7 +59,7 @@ namespace RevitOps.Revit.UI.ViewModels
         private bool _canStartTrial;
 
         [ObservableProperty]
-        private LicenseMode _mode = LicenseMode.ReadOnly;
+        private LicenseMode _mode = LicenseMode.ReadOnlyAuditMode;
 
         [ObservableProperty]
         private string _modeBadgeText = "Read-Only Audit Mode";
@@ -319,7 +319,7 @@ namespace RevitOps.Revit.UI.ViewModels
                         ? $"{Math.Max(1, (int)Math.Ceiling(status.OfflineGraceRemaining.Value.TotalDays))} days offline allowance ready"
                         : "14 days offline allowance ready";
                     break;
-                case LicenseMode.Trial:
+                case LicenseMode.Trial30Day:
                     // The trial reuses OfflineGraceRemaining as its countdown with the same
                     // rounding. A missing value shows the full 30, and exactly 1 drops the plural
                     // "s".
@@ -340,7 +340,7 @@ namespace RevitOps.Revit.UI.ViewModels
                     ModeBadgeKind = "Warn";
                     OfflineGraceText = $"{graceDaysRemaining} day{(graceDaysRemaining == 1 ? string.Empty : "s")} remaining before Read-Only fallback";
                     break;
-                case LicenseMode.ReadOnly:
+                case LicenseMode.ReadOnlyAuditMode:
                 default:
                     // Any mode not matched above falls through to the read-only case. A detected
                     // clock rollback turns the badge kind from Info to Error and replaces the
@@ -417,14 +417,14 @@ namespace RevitOps.Revit.UI.ViewModels
         {
             // Exact equality is used, so a value that holds only some of the AllFeatures bits
             // falls through to the per-flag listing.
-            if (features == ProductFeature.AllFeatures)
+            if (features == ProductFeature.All)
             {
                 return "All Suite Modules (Parameter Sync, Deliverables, Model Health, Guardrails, Family Processor)";
             }
 
             // Matches only this exact pair; adding any other flag lists the features individually
             // instead.
-            if (features == (ProductFeature.ParameterExport | ProductFeature.ModelHealthAudit))
+            if (features == (ProductFeature.ParameterSyncExport | ProductFeature.ModelHealthAudit))
             {
                 return "Read-Only Audit Mode (Parameter Export & Model Health Audit)";
             }
@@ -433,12 +433,12 @@ namespace RevitOps.Revit.UI.ViewModels
             // other than the six checked below are not listed, and a value with none of them
             // yields "None".
             var parts = new List<string>();
-            if ((features & ProductFeature.ParameterExport) != 0)
+            if ((features & ProductFeature.ParameterSyncExport) != 0)
             {
                 parts.Add("Parameter Export");
             }
 
-            if ((features & ProductFeature.ParameterCommit) != 0)
+            if ((features & ProductFeature.ParameterSyncCommit) != 0)
             {
                 parts.Add("Parameter Commit");
             }
@@ -458,7 +458,7 @@ namespace RevitOps.Revit.UI.ViewModels
                 parts.Add("Guardrails Lite");
             }
 
-            if ((features & ProductFeature.FamilyProcessor) != 0)
+            if ((features & ProductFeature.BatchFamilyProcessor) != 0)
             {
                 parts.Add("Family Processor");
             }

@@ -146,7 +146,7 @@ public sealed partial class ModelHealthViewModel : ObservableObject
     [
         GuardrailAction.Allow,
         GuardrailAction.Warn,
-        GuardrailAction.BlockTransaction
+        GuardrailAction.Block
     ];
 
     /// <summary>

@@ -69,16 +69,16 @@ public sealed class ParameterDiffRowViewModel : ObservableObject
 
     /// <summary>True only when validation has produced a non-empty proposal. Drives the
     /// approval checkbox's enabled state: unchanged, blocked, and missing rows stay disabled.</summary>
-    public bool CanApprove => Model.ValidationStatus == DiffValidationStatus.Valid;
+    public bool CanApprove => Model.ValidationStatus == DiffValidationStatus.Ok;
 
     /// <summary>
     /// Unchanged rows are neither approvable nor blocked, so they sit outside both groups.
     /// </summary>
-    public bool IsBlocked => Model.ValidationStatus is not DiffValidationStatus.Valid and not DiffValidationStatus.Unchanged;
+    public bool IsBlocked => Model.ValidationStatus is not DiffValidationStatus.Ok and not DiffValidationStatus.Unchanged;
 
     /// <summary>
     /// Approval toggle. The setter forces the value to false when validation status is not
-    /// <see cref="DiffValidationStatus.Valid"/>, so a blocked row can never be approved.
+    /// <see cref="DiffValidationStatus.Ok"/>, so a blocked row can never be approved.
     /// </summary>
     public bool IsApproved
     {

@@ -512,7 +512,7 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
     /// Requires SelectedSource to be non-null, which the export guard ensures. The name is the
     /// trimmed ProfileName or else the display name. The id joins kind and name, so a kind
     /// formatted as Schedule with the name "Door List" gives "Schedule_Door_List".
-    /// ExcludedParameterNames is always empty here.
+    /// IncludedParameterNames is always empty here, which includes every parameter.
     /// </summary>
     private SyncLinkProfile BuildCurrentProfile()
     {
@@ -521,14 +521,14 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
         var id = SanitizeProfileId($"{src.Kind}_{name}");
 
         return new SyncLinkProfile(
-            Id: id,
+            ProfileId: id,
             Name: name,
             SourceKind: src.Kind,
             SourceId: src.Id,
             SourceDisplayName: src.DisplayName,
             IncludeTypeParameters: IncludeTypeParameters,
             IncludeInstanceParameters: IncludeInstanceParameters,
-            ExcludedParameterNames: [],
+            IncludedParameterNames: [],
             LastExcelPath: ExportXlsxPath);
     }
 
@@ -550,7 +550,7 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
     private void RecalculateSummaryCounters()
     {
         TotalRowCount = _allDiffRows.Count;
-        ValidChangeCount = _allDiffRows.Count(r => r.ValidationStatus == DiffValidationStatus.ValidChange);
+        ValidChangeCount = _allDiffRows.Count(r => r.ValidationStatus == DiffValidationStatus.Ok);
         BlockedCount = _allDiffRows.Count(r => r.IsBlocked);
         UnchangedCount = _allDiffRows.Count(r => r.ValidationStatus == DiffValidationStatus.Unchanged);
         ApprovedCount = _allDiffRows.Count(r => r.IsApproved);
@@ -651,7 +651,7 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
     /// </summary>
     private void ApplyLicenseStatus(LicenseStatus status)
     {
-        var isLicensed = _licenseService.IsFeatureEnabled(ProductFeature.ExcelRoundTrip);
+        var isLicensed = _licenseService.IsFeatureEnabled(ProductFeature.ParameterSyncCommit);
         IsReadOnlyAuditMode = !isLicensed;
         LicenseBannerMessage = isLicensed
             ? string.Empty

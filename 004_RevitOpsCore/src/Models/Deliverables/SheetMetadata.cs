@@ -12,7 +12,7 @@ public sealed record SheetMetadata(
     string SheetName,
     string Revision,
     string RevisionDate,
-    string RevisionDescription,
+    string DrawnBy,
     string ProjectNumber,
     string ProjectName,
     string Originator,

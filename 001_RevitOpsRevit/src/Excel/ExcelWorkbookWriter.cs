@@ -310,7 +310,7 @@ namespace RevitOps.Excel
 
             switch (snapCell.ValueType)
             {
-                case ParameterValueType.Integer:
+                case ParameterValueType.WholeNumber:
                     // Only the int range parses, so a value beyond Int32 fails TryParse and is
                     // stored as text.
                     if (int.TryParse(safeText, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int intVal))
@@ -335,7 +335,7 @@ namespace RevitOps.Excel
                     cell.Value = safeText;
                     return safeText;
 
-                case ParameterValueType.Double:
+                case ParameterValueType.RealNumber:
                     // NaN and infinity are rejected because an Excel cell can't hold them, so they
                     // fall back to text; no number format is set, so General applies.
                     if (double.TryParse(safeText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double dblVal) &&
@@ -349,7 +349,7 @@ namespace RevitOps.Excel
 
                 // ElementId values are written as text, as is any unlisted value type.
                 case ParameterValueType.ElementId:
-                case ParameterValueType.String:
+                case ParameterValueType.Text:
                 default:
                     cell.Value = safeText;
                     return safeText;

@@ -180,8 +180,7 @@ namespace Autodesk.Revit.DB
                 var addedHits = added.Where(id => Fires(id, ChangeType.Addition)).ToList();
                 var deletedHits = deleted.Where(id => Fires(id, ChangeType.Deletion)).ToList();
                 if (addedHits.Count == 0 && deletedHits.Count == 0) continue;
-                // Revit hands the updater every addition of the transaction that its triggers saw.
-                pair.Value.Execute(new UpdaterData(document, added.Where(id => addedHits.Contains(id) || document.GetElement(id) is not null).ToList(), deletedHits));
+                pair.Value.Execute(new UpdaterData(document, addedHits, deletedHits));
             }
         }
     }

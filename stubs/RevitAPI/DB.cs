@@ -62,7 +62,6 @@ namespace Autodesk.Revit.DB
         public static bool IsMeasurableSpec(ForgeTypeId spec) => spec == SpecTypeId.Length || spec == SpecTypeId.Area;
         /// <summary>Internal length unit is the foot, as in Revit.</summary>
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unit) => unit == UnitTypeId.Millimeters ? value * 304.8 : value;
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unit) => unit == UnitTypeId.Millimeters ? value / 304.8 : value;
     }
 
     public static class LabelUtils

@@ -247,28 +247,6 @@ namespace Autodesk.Revit.DB
         public override bool PassesElement(Element element) => _type.IsInstanceOfType(element);
     }
 
-    public sealed class ElementCategoryFilter : ElementFilter
-    {
-        private readonly BuiltInCategory _bic;
-        public ElementCategoryFilter(BuiltInCategory bic) { _bic = bic; }
-        public override bool PassesElement(Element element) => element.Category?.BuiltInCategory == _bic;
-    }
-
-    public sealed class ElementMulticategoryFilter : ElementFilter
-    {
-        private readonly HashSet<BuiltInCategory> _bics;
-        public ElementMulticategoryFilter(ICollection<BuiltInCategory> bics) { _bics = new HashSet<BuiltInCategory>(bics); }
-        public override bool PassesElement(Element element) => element.Category is not null && _bics.Contains(element.Category.BuiltInCategory);
-    }
-
-    public sealed class LogicalOrFilter : ElementFilter
-    {
-        private readonly ElementFilter[] _filters;
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { _filters = new[] { a, b }; }
-        public LogicalOrFilter(IList<ElementFilter> filters) { _filters = filters.ToArray(); }
-        public override bool PassesElement(Element element) => _filters.Any(f => f.PassesElement(element));
-    }
-
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
     public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
@@ -395,11 +373,4 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public sealed class SubTransaction : IDisposable
-    {
-        public SubTransaction(Document document) { }
-        public TransactionStatus Start() => TransactionStatus.Started;
-        public TransactionStatus Commit() => TransactionStatus.Committed;
-        public void Dispose() { }
-    }
 }

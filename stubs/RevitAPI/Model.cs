@@ -164,12 +164,6 @@ namespace Autodesk.Revit.DB
 
     public class Location { }
 
-    public sealed class LocationPoint : Location
-    {
-        public LocationPoint(XYZ point) { Point = point; }
-        public XYZ Point { get; }
-    }
-
     public class SpatialElement : Element
     {
         public SpatialElement(Document document, string name, double area, Location? location) : base(document, name, BuiltInCategory.OST_Rooms)
@@ -227,11 +221,6 @@ namespace Autodesk.Revit.DB
             IsLinked = isLinked;
         }
         public bool IsLinked { get; }
-    }
-
-    public sealed class CADLinkType : ElementType
-    {
-        public CADLinkType(Document document, string name) : base(document, name, name) { }
     }
 
     public sealed class Options
@@ -303,7 +292,6 @@ namespace Autodesk.Revit.DB
 
     public sealed class DWGExportOptions
     {
-        public string? SetupName { get; private set; }
         public static DWGExportOptions? GetPredefinedOptions(Document document, string setupName) => null;
         public bool MergedViews { get; set; }
     }

@@ -21,6 +21,9 @@ namespace RevitOps.Core.Engines
     {
         private static readonly Regex TokenPattern = new Regex(@"\{([^{}]*)\}", RegexOptions.Compiled);
 
+        private static readonly char[] InvalidFileNameChars =
+            Path.GetInvalidFileNameChars().Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).Distinct().ToArray();
+
         private static readonly string[] KnownTokens =
         {
             "ProjectNumber", "ProjectName", "Originator", "SheetNumber", "SheetName", "Revision",
@@ -100,11 +103,10 @@ namespace RevitOps.Core.Engines
         /// </summary>
         public static string SanitizeFileName(string name, int maxLength = 180)
         {
-            var invalid = new HashSet<char>(Path.GetInvalidFileNameChars().Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }));
             var sb = new StringBuilder();
             foreach (char c in (name ?? string.Empty).Trim())
             {
-                sb.Append(invalid.Contains(c) || char.IsControl(c) ? '_' : c);
+                sb.Append(Array.IndexOf(InvalidFileNameChars, c) >= 0 || char.IsControl(c) ? '_' : c);
             }
             string result = sb.ToString().Trim().TrimEnd('.');
             if (result.Length > maxLength) result = result.Substring(0, maxLength).TrimEnd(' ', '.');
@@ -157,7 +159,7 @@ namespace RevitOps.Core.Engines
             }
 
             string literal = TokenPattern.Replace(template, string.Empty);
-            if (literal.IndexOfAny(Path.GetInvalidFileNameChars().Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToArray()) >= 0)
+            if (literal.IndexOfAny(InvalidFileNameChars) >= 0)
             {
                 warnings.Add("Naming template holds characters that are not allowed in file names; they will be replaced by '_'.");
             }

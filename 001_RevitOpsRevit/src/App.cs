@@ -241,13 +241,11 @@ namespace RevitOps.Revit
             // ParameterSync module
             services.AddSingleton<IParameterSyncService, RevitParameterSyncService>();
             services.AddTransient<ParameterSyncViewModel>();
-            services.AddTransient<ParameterSyncWindow>();
             
             // Deliverables module
             services.AddSingleton<IDeliverablesExportService, RevitDeliverablesExportService>();
             services.AddSingleton<ScheduledExportManager>();
             services.AddTransient<DeliverablesExportViewModel>();
-            services.AddTransient<DeliverablesExportWindow>();
 
             // Core Engines
             services.AddSingleton<WarningClassifierEngine>();
@@ -256,11 +254,9 @@ namespace RevitOps.Revit
             services.AddSingleton<CadGuardrailsManager>();
             services.AddSingleton<IModelHealthService, RevitModelHealthService>();
             services.AddTransient<ModelHealthViewModel>();
-            services.AddTransient<ModelHealthWindow>();
             
             // BatchFamilyParams module
             services.AddTransient<BatchFamilyParamsViewModel>();
-            services.AddTransient<BatchFamilyParamsWindow>();
 
             // License View Model/Window
             services.AddTransient<LicenseSettingsViewModel>(sp => 
@@ -270,6 +266,22 @@ namespace RevitOps.Revit
                     null));
             // The licence view model factory supplies the licence service and null for its other
             // two arguments.
+
+            // Windows need WPF; where it cannot be loaded (a host without PresentationFramework)
+            // the view models and services above still register.
+            try { AddWindows(services); }
+            catch (Exception ex) when (ex is FileNotFoundException || ex is TypeLoadException)
+            {
+                WriteDiagnosticLog($"RevitOps windows not registered: {ex.Message}");
+            }
+        }
+
+        private static void AddWindows(IServiceCollection services)
+        {
+            services.AddTransient<ParameterSyncWindow>();
+            services.AddTransient<DeliverablesExportWindow>();
+            services.AddTransient<ModelHealthWindow>();
+            services.AddTransient<BatchFamilyParamsWindow>();
             services.AddTransient<LicenseSettingsWindow>();
         }
 

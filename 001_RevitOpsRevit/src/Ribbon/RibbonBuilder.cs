@@ -72,12 +72,19 @@ namespace RevitOps.Revit.Ribbon
             // The \n in text splits the label over two lines. Each button's name must be unique.
             var button = new PushButtonData(name, text, assemblyPath, className)
             {
-                ToolTip = tooltip,
-                LargeImage = CreateBadgeIcon(surfaceHex, accentRuleHex, glyph, 32),
-                Image = CreateBadgeIcon(surfaceHex, accentRuleHex, glyph, 16)
+                ToolTip = tooltip
             };
+            // Where WPF cannot be loaded (a host without PresentationCore) the button keeps its text label.
+            try { SetBadgeIcons(button, surfaceHex, accentRuleHex, glyph); }
+            catch (Exception ex) when (ex is System.IO.FileNotFoundException || ex is TypeLoadException) { }
 
             panel.AddItem(button);
+        }
+
+        private static void SetBadgeIcons(PushButtonData button, string surfaceHex, string accentRuleHex, string glyph)
+        {
+            button.LargeImage = CreateBadgeIcon(surfaceHex, accentRuleHex, glyph, 32);
+            button.Image = CreateBadgeIcon(surfaceHex, accentRuleHex, glyph, 16);
         }
 
         /// <summary>

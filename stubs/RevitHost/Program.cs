@@ -3,7 +3,8 @@
  * the .addin manifest, loads the assembly and creates the IExternalApplication, calls OnStartup
  * on the API thread, prints the ribbon, opens a document (the demo project, or the file given with
  * --open), runs each ribbon command named with --run, then calls OnShutdown and prints the
- * add-in's log lines written during the run.
+ * add-in's log lines written during the run. Unless REVITOPS_LICENSE_URL is set, it starts the
+ * licence-server stand-in on this machine and points that setting at it.
  *
  *   RevitHost.exe [manifest.addin] [--open file] [--run CommandClassName]... [--idle n]
  */
@@ -32,6 +33,13 @@ namespace RevitOps.StandInHost
 
             var logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RevitOps", "Logs", "revitops.log");
             long logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
+
+            using var licenseServer = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL"))
+                ? new StandInLicenseServer.LicenseServerStandIn() : null;
+            if (licenseServer is not null)
+            {
+                Environment.SetEnvironmentVariable("REVITOPS_LICENSE_URL", licenseServer.BaseUrl);
+            }
 
             var session = new UIApplication(new Application { LoginUserId = Environment.GetEnvironmentVariable("REVITOPS_STANDIN_LOGIN") });
             RevitContext.Session = session;

@@ -324,7 +324,7 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
 
-            var fullLicense = new McpDevFullLicenseService();
+            var fullLicense = _services.GetRequiredService<ILicenseService>();
             var syncService = new RevitOps.Revit.Modules.ParameterSync.RevitParameterSyncService(dispatcher, fullLicense, presetStore);
 
             var sources = await syncService.ListAvailableSourcesAsync(ct).ConfigureAwait(false);
@@ -409,7 +409,7 @@ namespace RevitOps.Revit.Diagnostics
             Directory.CreateDirectory(outputDir);
 
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
-            var fullLicense = new McpDevFullLicenseService();
+            var fullLicense = _services.GetRequiredService<ILicenseService>();
             var exportService = new RevitOps.Revit.Modules.Deliverables.RevitDeliverablesExportService(dispatcher, fullLicense);
 
             var sheetSets = await exportService.ListSheetSetsAsync(ct).ConfigureAwait(false);
@@ -594,7 +594,7 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
             var shellLauncher = _services.GetRequiredService<IShellLauncher>();
-            var fullLicense = new McpDevFullLicenseService();
+            var fullLicense = _services.GetRequiredService<ILicenseService>();
             var syncService = new RevitOps.Revit.Modules.ParameterSync.RevitParameterSyncService(dispatcher, fullLicense, presetStore);
 
             // --- Source discovery + selection ---
@@ -839,7 +839,7 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
             var shellLauncher = _services.GetRequiredService<IShellLauncher>();
-            var fullLicense = new McpDevFullLicenseService();
+            var fullLicense = _services.GetRequiredService<ILicenseService>();
             var exportService = new RevitOps.Revit.Modules.Deliverables.RevitDeliverablesExportService(dispatcher, fullLicense);
 
             // --- Discovery ---
@@ -1125,7 +1125,7 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
             var shellLauncher = _services.GetRequiredService<IShellLauncher>();
-            var fullLicense = new McpDevFullLicenseService();
+            var fullLicense = _services.GetRequiredService<ILicenseService>();
             var healthService = new RevitOps.Revit.Modules.ModelHealth.RevitModelHealthService(dispatcher, presetStore, fullLicense);
 
             // --- Discover local (non-shared) family parameters from the sample RFAs (documents opened & closed; none saved) ---
@@ -1460,35 +1460,6 @@ namespace RevitOps.Revit.Diagnostics
             _cts.Cancel();
             try { _listenerTask?.Wait(TimeSpan.FromSeconds(1)); } catch { }
             _cts.Dispose();
-        }
-
-        /// <summary>License service used by the MCP QA path that enables every feature for the session.</summary>
-        private sealed class McpDevFullLicenseService : ILicenseService
-        {
-            public event EventHandler<LicenseStatus> StatusChanged
-            {
-                add { }
-                remove { }
-            }
-
-            public LicenseStatus CurrentStatus { get; } = new LicenseStatus(
-                LicenseMode.FullLicensed,
-                SeatType.Floating,
-                ProductFeature.All,
-                DateTimeOffset.UtcNow.AddDays(14),
-                TimeSpan.FromDays(14),
-                false,
-                "MCP Test Session (Scoped)");
-
-            public Task<LicenseStatus> InitializeAsync(CancellationToken cancellationToken = default) => Task.FromResult(CurrentStatus);
-
-            public Task<LicenseStatus> CheckoutSeatAsync(string licenseKey, CancellationToken cancellationToken = default) => Task.FromResult(CurrentStatus);
-
-            public Task<LicenseStatus> HeartbeatAsync(CancellationToken cancellationToken = default) => Task.FromResult(CurrentStatus);
-
-            public Task ReleaseSeatAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-            public bool IsFeatureEnabled(ProductFeature feature) => true;
         }
 
         private struct QaWorksheetFrame

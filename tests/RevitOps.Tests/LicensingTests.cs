@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using RevitOps.Core.Models.Licensing;
+using RevitOps.Licensing;
+using RevitOps.Revit.UI.ViewModels;
+using RevitOps.StandInLicenseServer;
+using Xunit;
+
+namespace RevitOps.Tests
+{
+    public class LicensingTests
+    {
+        internal static LicenseService NewService(string storeDirectory, string serverUrl = "http://localhost:9/") =>
+            new LicenseService(new LicenseClientConfig(serverUrl, null), store: new DpapiLeaseStore(storeDirectory));
+
+        internal static string TempDirectory() =>
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "revitops-tests", Guid.NewGuid().ToString("N"))).FullName;
+
+        [Fact]
+        public async Task ActivationIsRefusedByTheServerAndGatesStayClosed()
+        {
+            using var server = new LicenseServerStandIn();
+            using var service = NewService(TempDirectory(), server.BaseUrl);
+            var settings = new LicenseSettingsViewModel(service) { LicenseKeyInput = "ANY-KEY-1234" };
+
+            await settings.ActivateSeatCommand.ExecuteAsync(null);
+
+            Assert.Equal(1, server.RequestCount);
+            Assert.Equal(LicenseMode.ReadOnlyAuditMode, settings.Mode);
+            Assert.Contains("refuses", settings.StatusMessage);
+            Assert.False(service.IsFeatureEnabled(ProductFeature.ParameterSyncCommit));
+            Assert.True(service.IsFeatureEnabled(ProductFeature.ModelHealthAudit));
+        }
+
+        [Fact]
+        public async Task TrialUnlocksGatedFeaturesOnceAndSurvivesRestart()
+        {
+            var store = TempDirectory();
+            using var service = NewService(store);
+            await service.InitializeAsync();
+            var settings = new LicenseSettingsViewModel(service);
+            Assert.False(service.IsFeatureEnabled(ProductFeature.BatchDeliverables));
+            Assert.True(settings.StartTrialCommand.CanExecute(null));
+
+            await settings.StartTrialCommand.ExecuteAsync(null);
+            Assert.True(settings.Mode == LicenseMode.Trial30Day, settings.StatusMessage);
+            Assert.True(service.IsFeatureEnabled(ProductFeature.ParameterSyncCommit | ProductFeature.BatchDeliverables | ProductFeature.BatchFamilyProcessor));
+            Assert.False(settings.StartTrialCommand.CanExecute(null));
+
+            using var restarted = NewService(store);
+            var again = await restarted.InitializeAsync();
+            Assert.Equal(LicenseMode.Trial30Day, again.Mode);
+            var secondStart = await restarted.StartTrialAsync(30);
+            Assert.Equal(service.CurrentStatus.LeaseExpiresAtUtc, secondStart.LeaseExpiresAtUtc);
+        }
+    }
+}

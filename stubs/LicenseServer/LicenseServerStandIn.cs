@@ -3,6 +3,7 @@
 // ever accepted and no lease is ever issued. Point REVITOPS_LICENSE_URL at the address it prints.
 using System;
 using System.Net;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -11,17 +12,14 @@ namespace RevitOps.StandInLicenseServer
 {
     public sealed class LicenseServerStandIn : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        // A plain socket rather than HttpListener: Mono's HttpListener stops answering once the
+        // add-in registers the code pages encoding provider in the same process.
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
 
         public LicenseServerStandIn()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = $"http://localhost:{port}/";
-            _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
+            BaseUrl = $"http://localhost:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
@@ -31,29 +29,38 @@ namespace RevitOps.StandInLicenseServer
 
         private void Serve()
         {
-            while (_listener.IsListening)
+            while (true)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = _listener.GetContext();
+                    using var client = _listener.AcceptTcpClient();
+                    using var stream = client.GetStream();
+                    var reader = new StreamReader(stream, Encoding.ASCII);
+                    int contentLength = 0;
+                    for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                    {
+                        if (line!.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                        {
+                            contentLength = int.Parse(line.Substring(15).Trim());
+                        }
+                    }
+                    reader.Read(new char[contentLength], 0, contentLength);
+                    Interlocked.Increment(ref RequestCount);
+
+                    var body = "{\"code\":\"refused\",\"message\":\"Licence server stand-in refuses every licence key.\"}";
+                    var response = Encoding.ASCII.GetBytes(
+                        "HTTP/1.1 403 Forbidden\r\nContent-Type: application/json\r\nContent-Length: " + body.Length +
+                        "\r\nConnection: close\r\n\r\n" + body);
+                    stream.Write(response, 0, response.Length);
                 }
                 catch (Exception)
                 {
                     return;
                 }
-
-                Interlocked.Increment(ref RequestCount);
-                var body = Encoding.UTF8.GetBytes(
-                    "{\"code\":\"refused\",\"message\":\"Licence server stand-in refuses every licence key.\"}");
-                context.Response.StatusCode = 403;
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
             }
         }
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _listener.Stop();
 
         public static void Main()
         {

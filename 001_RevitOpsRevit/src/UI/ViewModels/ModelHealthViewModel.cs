@@ -358,7 +358,7 @@ public sealed partial class ModelHealthViewModel : ObservableObject
             if (!File.Exists(rulesetPath))
             {
                 var ruleset = WarningClassifierEngine.CreateDefaultRuleset();
-                var json = JsonSerializer.Serialize(ruleset, new JsonSerializerOptions { WriteIndented = true });
+                var json = JsonSerializer.Serialize(ruleset, RevitOps.Core.Serialization.RevitOpsJsonContext.Default.WarningRuleset);
                 File.WriteAllText(rulesetPath, json);
             }
 

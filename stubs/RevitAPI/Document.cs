@@ -149,7 +149,7 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
         public bool Close(bool saveModified) { Application?.CloseDocument(this); return true; }
-        public void Save() { IsModified = false; }
+        public void Save() { if (IsFamilyDocument) FamilyDocumentFile.Write(this, PathName); IsModified = false; }
         public void SaveAs(string path, SaveAsOptions options)
         {
             if (File.Exists(path) && !options.OverwriteExistingFile) throw new Autodesk.Revit.Exceptions.InvalidOperationException("File exists.");

@@ -54,5 +54,24 @@ namespace RevitOps.Tests
             var secondStart = await restarted.StartTrialAsync(30);
             Assert.Equal(service.CurrentStatus.LeaseExpiresAtUtc, secondStart.LeaseExpiresAtUtc);
         }
+
+        [Fact]
+        public async Task GatedJobsAreRefusedWithoutATrial()
+        {
+            using var session = new AddInSession(trial: false);
+
+            var sync = session.Get<ParameterSyncViewModel>();
+            Assert.True(sync.IsReadOnlyAuditMode);
+            Assert.False(sync.CommitApprovedCommand.CanExecute(null));
+
+            var deliverables = session.Get<DeliverablesExportViewModel>();
+            await deliverables.InitializeAsync();
+            deliverables.SelectAllSheetsCommand.Execute(null);
+            Assert.False(deliverables.RunBatchExportCommand.CanExecute(null));
+
+            var families = session.Get<BatchFamilyParamsViewModel>();
+            await families.RunBatchAsync();
+            Assert.Contains("locked", families.StatusMessage);
+        }
     }
 }

@@ -14,7 +14,10 @@ namespace Nice3point.Revit.Toolkit
     public static class RevitContext
     {
         [ThreadStatic] private static bool _inApiMode;
-        public static bool IsRevitInApiMode => _inApiMode;
+        private static volatile bool _apiThreadBusy;
+
+        /// <summary>As in Revit, API mode holds for every thread while the API thread runs add-in code.</summary>
+        public static bool IsRevitInApiMode => _apiThreadBusy;
 
         /// <summary>Stand-in only: the session whose API thread runs requests.</summary>
         public static UIApplication? Session { get; set; }
@@ -46,7 +49,11 @@ namespace Nice3point.Revit.Toolkit
                     _apiThread = new Thread(() =>
                     {
                         _inApiMode = true;
-                        foreach (var work in Queue.GetConsumingEnumerable()) work();
+                        foreach (var work in Queue.GetConsumingEnumerable())
+                        {
+                            _apiThreadBusy = true;
+                            try { work(); } finally { _apiThreadBusy = false; }
+                        }
                     }) { IsBackground = true, Name = "Revit API" };
                     _apiThread.Start();
                 }

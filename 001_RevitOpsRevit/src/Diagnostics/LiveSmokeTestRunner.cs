@@ -125,28 +125,16 @@ internal sealed class LiveSmokeTestRunner
             report["licenseAuditAllowed"] = licenseService.IsFeatureEnabled(ProductFeature.ParameterSyncExport);
 
             // 2. Instantiate & Apply themes to all primary module Windows in WPF
-            var wpfCheck = new Dictionary<string, bool>();
-            var windowTypes = new[]
+            try
             {
-                typeof(ParameterSyncWindow),
-                typeof(DeliverablesExportWindow),
-                typeof(ModelHealthWindow),
-                typeof(BatchFamilyParamsWindow),
-                typeof(LicenseSettingsWindow)
-            };
-
-            foreach (var windowType in windowTypes)
-            {
-                // Each window type is resolved from the container, so a missing registration fails
-                // the whole run. The windows are never shown, and the theme is switched to Light
-                // and then Dark.
-                var win = (System.Windows.Window)_services.GetRequiredService(windowType);
-                ThemeManager.ApplyToWindow(win);
-                ThemeManager.SetTheme(AppTheme.Light);
-                ThemeManager.SetTheme(AppTheme.Dark);
-                wpfCheck[windowType.Name] = true;
+                report["wpfWindowsConstructed"] = ConstructWindows();
             }
-            report["wpfWindowsConstructed"] = wpfCheck;
+            catch (Exception ex) when (ex is FileNotFoundException || ex is TypeLoadException)
+            {
+                // Where WPF cannot be loaded the windows are reported unavailable and the module
+                // checks below still run.
+                report["wpfWindowsConstructed"] = "unavailable: " + ex.Message;
+            }
 
             // 3. Headless Parameter Sync Dry-Run Export & Round-Trip Diff Verification
             var syncService = _services.GetRequiredService<IParameterSyncService>();
@@ -257,5 +245,32 @@ internal sealed class LiveSmokeTestRunner
                 App.WriteDiagnosticLog($"LiveSmokeTestRunner failed to write report: {ioEx}");
             }
         }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private Dictionary<string, bool> ConstructWindows()
+    {
+        var wpfCheck = new Dictionary<string, bool>();
+        var windowTypes = new[]
+        {
+            typeof(ParameterSyncWindow),
+            typeof(DeliverablesExportWindow),
+            typeof(ModelHealthWindow),
+            typeof(BatchFamilyParamsWindow),
+            typeof(LicenseSettingsWindow)
+        };
+
+        foreach (var windowType in windowTypes)
+        {
+            // Each window type is resolved from the container, so a missing registration fails
+            // the whole run. The windows are never shown, and the theme is switched to Light
+            // and then Dark.
+            var win = (System.Windows.Window)_services.GetRequiredService(windowType);
+            ThemeManager.ApplyToWindow(win);
+            ThemeManager.SetTheme(AppTheme.Light);
+            ThemeManager.SetTheme(AppTheme.Dark);
+            wpfCheck[windowType.Name] = true;
+        }
+        return wpfCheck;
     }
 }

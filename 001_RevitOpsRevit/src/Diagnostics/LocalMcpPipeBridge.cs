@@ -28,6 +28,16 @@ namespace RevitOps.Revit.Diagnostics
         public const string EnableEnvVar = "REVITOPS_ENABLE_MCP";
         public const string PipeNamePrefix = "RevitOps.Mcp.";
 
+        /// <summary>The tools HandleRequestAsync serves, returned to a client that asks for "tools/list".</summary>
+        public static readonly string[] ToolNames =
+        {
+            "revitops_get_status", "revitops_open_document", "revitops_export_3d_view_png",
+            "revitops_run_model_health_and_isolate_png", "revitops_run_excel_sync_roundtrip",
+            "revitops_run_deliverables_export", "revitops_capture_ui_pngs", "revitops_qa_module1",
+            "revitops_trigger_undo", "revitops_read_parameter", "revitops_qa_module2",
+            "revitops_qa_module3", "revitops_qa_batch_rfa", "revitops_qa_module4_licensing",
+        };
+
         private readonly IServiceProvider _services;
         private readonly string _pipeName;
         private readonly CancellationTokenSource _cts = new();
@@ -150,6 +160,7 @@ namespace RevitOps.Revit.Diagnostics
 
                 object? resultPayload = tool switch
                 {
+                    "tools/list" => ToolNames,
                     "revitops_get_status" => await HandleGetStatusAsync(ct),
                     "revitops_open_document" => await HandleOpenDocumentAsync(argsObj, ct),
                     "revitops_export_3d_view_png" => await HandleExport3dViewPngAsync(argsObj, ct),
@@ -324,8 +335,8 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
 
-            var fullLicense = _services.GetRequiredService<ILicenseService>();
-            var syncService = new RevitOps.Revit.Modules.ParameterSync.RevitParameterSyncService(dispatcher, fullLicense, presetStore);
+            var licenseService = _services.GetRequiredService<ILicenseService>();
+            var syncService = new RevitOps.Revit.Modules.ParameterSync.RevitParameterSyncService(dispatcher, licenseService, presetStore);
 
             var sources = await syncService.ListAvailableSourcesAsync(ct).ConfigureAwait(false);
             var chosen = sources.FirstOrDefault(s => s.Kind == RevitOps.Core.Models.ParameterSync.SyncSourceKind.Schedule && s.EstimatedElementCount > 0 && s.EstimatedElementCount <= 200)
@@ -409,8 +420,8 @@ namespace RevitOps.Revit.Diagnostics
             Directory.CreateDirectory(outputDir);
 
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
-            var fullLicense = _services.GetRequiredService<ILicenseService>();
-            var exportService = new RevitOps.Revit.Modules.Deliverables.RevitDeliverablesExportService(dispatcher, fullLicense);
+            var licenseService = _services.GetRequiredService<ILicenseService>();
+            var exportService = new RevitOps.Revit.Modules.Deliverables.RevitDeliverablesExportService(dispatcher, licenseService);
 
             var sheetSets = await exportService.ListSheetSetsAsync(ct).ConfigureAwait(false);
             var availableSheets = await exportService.ListSheetsAsync(null, ct).ConfigureAwait(false);
@@ -594,8 +605,8 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
             var shellLauncher = _services.GetRequiredService<IShellLauncher>();
-            var fullLicense = _services.GetRequiredService<ILicenseService>();
-            var syncService = new RevitOps.Revit.Modules.ParameterSync.RevitParameterSyncService(dispatcher, fullLicense, presetStore);
+            var licenseService = _services.GetRequiredService<ILicenseService>();
+            var syncService = new RevitOps.Revit.Modules.ParameterSync.RevitParameterSyncService(dispatcher, licenseService, presetStore);
 
             // --- Source discovery + selection ---
             var sources = await syncService.ListAvailableSourcesAsync(ct).ConfigureAwait(false);
@@ -731,7 +742,7 @@ namespace RevitOps.Revit.Diagnostics
                         RevitOps.Revit.UI.Themes.ThemeManager.SetTheme(theme);
                         string tLabel = theme == RevitOps.Revit.UI.Themes.AppTheme.Dark ? "dark" : "light";
 
-                        var paramVm = new RevitOps.Revit.UI.ViewModels.ParameterSyncViewModel(syncService, fullLicense, presetStore, shellLauncher);
+                        var paramVm = new RevitOps.Revit.UI.ViewModels.ParameterSyncViewModel(syncService, licenseService, presetStore, shellLauncher);
                         foreach (var s in sources) paramVm.AvailableSources.Add(s);
                         paramVm.SelectedSource = chosen;
                         paramVm.ProfileName = profile.Name;
@@ -839,8 +850,8 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
             var shellLauncher = _services.GetRequiredService<IShellLauncher>();
-            var fullLicense = _services.GetRequiredService<ILicenseService>();
-            var exportService = new RevitOps.Revit.Modules.Deliverables.RevitDeliverablesExportService(dispatcher, fullLicense);
+            var licenseService = _services.GetRequiredService<ILicenseService>();
+            var exportService = new RevitOps.Revit.Modules.Deliverables.RevitDeliverablesExportService(dispatcher, licenseService);
 
             // --- Discovery ---
             var sheetSets = await exportService.ListSheetSetsAsync(ct).ConfigureAwait(false);
@@ -887,7 +898,7 @@ namespace RevitOps.Revit.Diagnostics
                         RevitOps.Revit.UI.Themes.ThemeManager.SetTheme(theme);
                         string tLabel = theme == RevitOps.Revit.UI.Themes.AppTheme.Dark ? "dark" : "light";
 
-                        var delVm = new RevitOps.Revit.UI.ViewModels.DeliverablesExportViewModel(exportService, presetStore, shellLauncher, fullLicense);
+                        var delVm = new RevitOps.Revit.UI.ViewModels.DeliverablesExportViewModel(exportService, presetStore, shellLauncher, licenseService);
                         foreach (var ss in sheetSets) delVm.SheetSets.Add(ss);
                         delVm.SelectedSheetSet = sheetSets.Count > 0 ? sheetSets[0] : null;
                         delVm.PresetName = preset.Name;
@@ -1125,8 +1136,8 @@ namespace RevitOps.Revit.Diagnostics
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
             var presetStore = _services.GetRequiredService<IExportPresetStore>();
             var shellLauncher = _services.GetRequiredService<IShellLauncher>();
-            var fullLicense = _services.GetRequiredService<ILicenseService>();
-            var healthService = new RevitOps.Revit.Modules.ModelHealth.RevitModelHealthService(dispatcher, presetStore, fullLicense);
+            var licenseService = _services.GetRequiredService<ILicenseService>();
+            var healthService = new RevitOps.Revit.Modules.ModelHealth.RevitModelHealthService(dispatcher, presetStore, licenseService);
 
             // --- Discover local (non-shared) family parameters from the sample RFAs (documents opened & closed; none saved) ---
             var discoveredParams = await dispatcher.DispatchAsync(uiCtx =>
@@ -1231,7 +1242,7 @@ namespace RevitOps.Revit.Diagnostics
                     RevitOps.Revit.UI.Themes.ThemeManager.SetTheme(theme);
                     string tLabel = theme == RevitOps.Revit.UI.Themes.AppTheme.Dark ? "dark" : "light";
 
-                    var vm = new RevitOps.Revit.UI.ViewModels.BatchFamilyParamsViewModel(healthService, fullLicense, shellLauncher);
+                    var vm = new RevitOps.Revit.UI.ViewModels.BatchFamilyParamsViewModel(healthService, licenseService, shellLauncher);
                     vm.FolderPath = folderPath;
                     vm.LoadSharedParameterFileMetadata(sharedParamFilePath);
                     vm.TargetGroupTypeIdKey = "KeepExisting";

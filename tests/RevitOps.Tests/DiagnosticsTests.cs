@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 using Nice3point.Revit.Toolkit;
 using Xunit;
 
@@ -33,11 +34,23 @@ namespace RevitOps.Tests
 
         private static JsonNode Call(string tool, string arguments = "{}")
         {
-            using var pipe = new NamedPipeClientStream(".", "RevitOps.Mcp.2025", PipeDirection.InOut);
-            pipe.Connect(10000);
-            var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-            writer.WriteLine($"{{\"tool\":\"{tool}\",\"arguments\":{arguments}}}");
-            return JsonNode.Parse(new StreamReader(pipe).ReadLine()!)!;
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    using var pipe = new NamedPipeClientStream(".", "RevitOps.Mcp.2025", PipeDirection.InOut);
+                    pipe.Connect(10000);
+                    var request = Encoding.UTF8.GetBytes($"{{\"tool\":\"{tool}\",\"arguments\":{arguments}}}\n");
+                    pipe.Write(request, 0, request.Length);
+                    return JsonNode.Parse(new StreamReader(pipe).ReadLine()!)!;
+                }
+                catch (IOException) when (attempt < 3)
+                {
+                    // On Unix a connection queued on the listener the bridge is just closing is
+                    // reset; connecting again reaches the next one.
+                    Thread.Sleep(300);
+                }
+            }
         }
 
         [Fact]

@@ -23,17 +23,22 @@ namespace RevitOps.Tests
         }
 
         [Fact]
-        public async Task BatchExportWritesOneNamedPdfPerSheet()
+        public async Task BatchExportWritesOneNamedPdfAndDwgPerSheetAndAnIfc()
         {
             using var session = new AddInSession(trial: true);
             var vm = await OpenWindowModel(session);
             vm.SelectAllSheetsCommand.Execute(null);
+            vm.ExportDwg = true;
+            vm.ExportIfc = true;
+            vm.StampRevisionOnExport = true;
 
             await vm.RunBatchExportCommand.ExecuteAsync(null);
 
             var files = Directory.GetFiles(session.OutputDirectory, "*.pdf").Select(Path.GetFileName).OrderBy(n => n).ToArray();
             Assert.True(files.Length == 3, vm.StatusMessage);
             Assert.Equal("P1234-ARC-A101-P01-Ground Floor Plan.pdf", files[0]);
+            Assert.Equal(3, Directory.GetFiles(session.OutputDirectory, "*.dwg").Length);
+            Assert.Single(Directory.GetFiles(session.OutputDirectory, "*.ifc"));
         }
 
         [Fact]

@@ -56,6 +56,21 @@ namespace RevitOps.Tests
         }
 
         [Fact]
+        public async Task CorruptedTrialRecordBlocksANewTrial()
+        {
+            var store = TempDirectory();
+            File.WriteAllText(Path.Combine(store, "trial.dat"), "not a protected record");
+            using var service = NewService(store);
+
+            var status = await service.InitializeAsync();
+            Assert.Equal(LicenseMode.ReadOnlyAuditMode, status.Mode);
+            Assert.False(service.CanStartTrial);
+            var attempt = await service.StartTrialAsync();
+            Assert.True(attempt.ClockRollbackDetected);
+            Assert.False(service.IsFeatureEnabled(ProductFeature.ParameterSyncCommit));
+        }
+
+        [Fact]
         public async Task GatedJobsAreRefusedWithoutATrial()
         {
             using var session = new AddInSession(trial: false);

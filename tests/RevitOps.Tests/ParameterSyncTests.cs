@@ -45,6 +45,7 @@ namespace RevitOps.Tests
             var walls = session.Elements(BuiltInCategory.OST_Walls);
             Assert.Contains(walls, w => w.LookupParameter("Comments")!.AsString() == "Checked");
             Assert.Contains(walls, w => w.LookupParameter("Mark")!.AsString() == "W-99");
+            Assert.All(walls, w => Assert.Equal(3000 / 304.8, w.LookupParameter("Unconnected Height")!.AsDouble(), 6));
             Assert.True(File.Exists(vm.LastJsonAuditPath), vm.StatusMessage);
             Assert.True(File.Exists(vm.LastCsvAuditPath));
         }

@@ -31,33 +31,50 @@ namespace RevitOps.StandInLicenseServer
         {
             while (true)
             {
+                TcpClient client;
                 try
                 {
-                    using var client = _listener.AcceptTcpClient();
-                    using var stream = client.GetStream();
-                    var reader = new StreamReader(stream, Encoding.ASCII);
-                    int contentLength = 0;
-                    for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
-                    {
-                        if (line!.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                        {
-                            contentLength = int.Parse(line.Substring(15).Trim());
-                        }
-                    }
-                    reader.Read(new char[contentLength], 0, contentLength);
-                    Interlocked.Increment(ref RequestCount);
-
-                    var body = "{\"code\":\"refused\",\"message\":\"Licence server stand-in refuses every licence key.\"}";
-                    var response = Encoding.ASCII.GetBytes(
-                        "HTTP/1.1 403 Forbidden\r\nContent-Type: application/json\r\nContent-Length: " + body.Length +
-                        "\r\nConnection: close\r\n\r\n" + body);
-                    stream.Write(response, 0, response.Length);
+                    client = _listener.AcceptTcpClient();
                 }
                 catch (Exception)
                 {
+                    // Dispose stopped the listener.
                     return;
                 }
+
+                try
+                {
+                    using (client)
+                    {
+                        Refuse(client.GetStream());
+                    }
+                }
+                catch (IOException)
+                {
+                    // A client that hangs up early does not stop the server.
+                }
             }
+        }
+
+        private void Refuse(NetworkStream stream)
+        {
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            int contentLength = 0;
+            for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+            {
+                if (line!.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                {
+                    contentLength = int.Parse(line.Substring(15).Trim());
+                }
+            }
+            reader.Read(new char[contentLength], 0, contentLength);
+            Interlocked.Increment(ref RequestCount);
+
+            var body = "{\"code\":\"refused\",\"message\":\"Licence server stand-in refuses every licence key.\"}";
+            var response = Encoding.ASCII.GetBytes(
+                "HTTP/1.1 403 Forbidden\r\nContent-Type: application/json\r\nContent-Length: " + body.Length +
+                "\r\nConnection: close\r\n\r\n" + body);
+            stream.Write(response, 0, response.Length);
         }
 
         public void Dispose() => _listener.Stop();

@@ -49,8 +49,6 @@ namespace RevitOps.Tests
 
         public Document Document { get; }
 
-        public UIControlledApplication Controlled => _controlled;
-
         public string OutputDirectory { get; } = LicensingTests.TempDirectory();
 
         public T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Revit API's Application, ControlledApplication, updaters, failure definitions,
  * families, shared parameter files and document events (not Revit). Family files (.rfa) are read
- * and written in a small text form of this stand-in: one "name|instance|shared-guid" line per
- * family parameter.
+ * and written in a small text form of this stand-in: one "name|instance|shared-guid|spec-type-id" line
+ * per family parameter.
  */
 using System;
 using System.Collections.Generic;
@@ -298,9 +298,10 @@ namespace Autodesk.Revit.DB
             {
                 var parts = line.Split('|');
                 var isInstance = parts.Length > 1 && parts[1] == "instance";
+                var spec = new ForgeTypeId(parts.Length > 3 ? parts[3] : string.Empty);
                 Definition definition = parts.Length > 2 && Guid.TryParse(parts[2], out var guid)
-                    ? new ExternalDefinition(parts[0], guid)
-                    : new InternalDefinition(parts[0]);
+                    ? new ExternalDefinition(parts[0], guid, spec)
+                    : new InternalDefinition(parts[0], spec);
                 document.FamilyManager!.AddParameter(definition, isInstance);
             }
             return document;
@@ -312,7 +313,7 @@ namespace Autodesk.Revit.DB
             if (document.FamilyManager is not null)
             {
                 lines.AddRange(document.FamilyManager.Items.Select(p =>
-                    $"{p.Definition.Name}|{(p.IsInstance ? "instance" : "type")}|{(p.Definition is ExternalDefinition e ? e.GUID.ToString("D") : string.Empty)}"));
+                    $"{p.Definition.Name}|{(p.IsInstance ? "instance" : "type")}|{(p.Definition is ExternalDefinition e ? e.GUID.ToString("D") : string.Empty)}|{p.Definition.GetDataType().TypeId}"));
             }
             File.WriteAllLines(path, lines);
         }
@@ -332,6 +333,13 @@ namespace Autodesk.Revit.DB
         public string Filename { get; }
         public List<DefinitionGroup> Groups { get; } = new List<DefinitionGroup>();
 
+        /// <summary>The DATATYPE column's names for the specs this stand-in knows.</summary>
+        private static readonly Dictionary<string, ForgeTypeId> SharedFileDataTypes = new Dictionary<string, ForgeTypeId>
+        {
+            ["TEXT"] = SpecTypeId.String.Text, ["LENGTH"] = SpecTypeId.Length, ["AREA"] = SpecTypeId.Area,
+            ["NUMBER"] = SpecTypeId.Number, ["YESNO"] = SpecTypeId.Boolean.YesNo
+        };
+
         internal static DefinitionFile Read(string path)
         {
             var file = new DefinitionFile(path);
@@ -348,7 +356,7 @@ namespace Autodesk.Revit.DB
                 else if (cells[0] == "PARAM" && cells.Length >= 6 && Guid.TryParse(cells[1], out var guid)
                          && groups.TryGetValue(cells[5], out var owner))
                 {
-                    owner.Definitions.Add(new ExternalDefinition(cells[2], guid));
+                    owner.Definitions.Add(new ExternalDefinition(cells[2], guid, SharedFileDataTypes.TryGetValue(cells[3], out var spec) ? spec : null));
                 }
             }
             return file;

@@ -173,6 +173,8 @@ namespace Autodesk.Revit.DB
     public class Element
     {
         private static long _nextParameterId = 1000000;
+        /// <summary>One id per parameter definition (name and spec), shared by every element that has it, as in Revit.</summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> ParameterIds = new System.Collections.Concurrent.ConcurrentDictionary<string, long>();
         private readonly List<Parameter> _parameters = new List<Parameter>();
         public Element(Document document, string name, BuiltInCategory category = BuiltInCategory.INVALID)
         {
@@ -186,7 +188,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string UniqueId { get; }
         public virtual string Name { get; set; }
-        public Category? Category { get; }
+        public Category? Category { get; protected set; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool IsValidObject => Document.GetElement(Id) == this;
@@ -199,7 +201,9 @@ namespace Autodesk.Revit.DB
         public Parameter AddParameter(string name, StorageType storageType, object? value, bool isReadOnly = false, ForgeTypeId? spec = null, BuiltInParameter builtIn = BuiltInParameter.INVALID)
         {
             var p = new Parameter(this, new InternalDefinition(name, spec, builtIn), storageType, value, isReadOnly,
-                builtIn == BuiltInParameter.INVALID ? System.Threading.Interlocked.Increment(ref _nextParameterId) : (long)builtIn);
+                builtIn == BuiltInParameter.INVALID
+                    ? ParameterIds.GetOrAdd(name + "|" + spec?.TypeId, _ => System.Threading.Interlocked.Increment(ref _nextParameterId))
+                    : (long)builtIn);
             _parameters.Add(p);
             return p;
         }

@@ -219,6 +219,8 @@ namespace Autodesk.Revit.DB
         public ImportInstance(Document document, string name, bool isLinked) : base(document, name, BuiltInCategory.OST_ImportObjectStyles)
         {
             IsLinked = isLinked;
+            // Revit gives each import its own category, named after the imported file.
+            Category = new Category(BuiltInCategory.OST_ImportObjectStyles, name);
         }
         public bool IsLinked { get; }
     }

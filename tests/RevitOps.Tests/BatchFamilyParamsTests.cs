@@ -13,7 +13,7 @@ namespace RevitOps.Tests
             var folder = Directory.CreateDirectory(Path.Combine(session.OutputDirectory, "families")).FullName;
             foreach (var name in new[] { "Chair", "Desk" })
             {
-                File.WriteAllLines(Path.Combine(folder, name + ".rfa"), new[] { "Asset Code|type|", "Width|type|" });
+                File.WriteAllLines(Path.Combine(folder, name + ".rfa"), new[] { "Asset Code|type||autodesk.spec:spec.string-2.0.0", "Width|type||autodesk.spec.aec:length-2.0.0" });
             }
 
             var sharedFile = Path.Combine(session.OutputDirectory, "shared.txt");
@@ -45,7 +45,7 @@ namespace RevitOps.Tests
 
             foreach (var family in Directory.GetFiles(vm.FolderPath, "*.rfa").Where(f => !f.EndsWith(".bak.rfa")))
             {
-                Assert.Contains("COBie Asset Code|type|3f2504e0-4f89-11d3-9a0c-0305e82c3301", File.ReadAllLines(family));
+                Assert.Contains("COBie Asset Code|type|3f2504e0-4f89-11d3-9a0c-0305e82c3301|autodesk.spec:spec.string-2.0.0", File.ReadAllLines(family));
             }
             Assert.True(Directory.GetFiles(vm.FolderPath, "*.bak.rfa").Length == 2, vm.StatusMessage);
         }

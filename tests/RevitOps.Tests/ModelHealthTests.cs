@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Nice3point.Revit.Toolkit;
 using RevitOps.Core.Abstractions;
@@ -53,6 +54,16 @@ namespace RevitOps.Tests
             Assert.False(ran);
             var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RevitOps", "Logs", "guardrails.log");
             Assert.Contains("BLOCK Command=ImportCAD Document='Demo Project'", File.ReadAllLines(log).Last());
+
+            bool Import(string file) => RevitContext.RunOnApiThread(_ =>
+            {
+                using var transaction = new Transaction(session.Document, "Import " + file);
+                transaction.Start();
+                new ImportInstance(session.Document, file, isLinked: false);
+                return transaction.Commit() == TransactionStatus.Committed;
+            });
+            Assert.True(Import("level2-plan.dwg"));
+            Assert.False(Import("site-survey.dwg"));
         }
     }
 }

@@ -49,5 +49,20 @@ namespace RevitOps.Tests
             Assert.True(File.Exists(vm.LastJsonAuditPath), vm.StatusMessage);
             Assert.True(File.Exists(vm.LastCsvAuditPath));
         }
+
+        [Fact]
+        public async Task ScheduleSourceExportsEveryRowSoAnUneditedImportChangesNothing()
+        {
+            using var session = new AddInSession(trial: true);
+            var vm = session.Get<ParameterSyncViewModel>();
+            await vm.InitializeAsync();
+            vm.SelectedSource = vm.AvailableSources.First(s => s.DisplayName.Contains("Wall Schedule"));
+            vm.ExportXlsxPath = Path.Combine(session.OutputDirectory, "schedule.xlsx");
+
+            await vm.ExportToExcelCommand.ExecuteAsync(null);
+            await vm.PreviewImportDiffCommand.ExecuteAsync(null);
+
+            Assert.True(vm.ValidChangeCount == 0 && vm.BlockedCount == 0, vm.StatusMessage);
+        }
     }
 }

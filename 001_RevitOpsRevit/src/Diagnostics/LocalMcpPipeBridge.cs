@@ -1235,6 +1235,10 @@ namespace RevitOps.Revit.Diagnostics
             }, ct).ConfigureAwait(false);
 
             var uiPngs = new System.Collections.Generic.Dictionary<string, string>();
+            // Where WPF cannot be loaded no window is captured and the batch results are still
+            // reported.
+            try
+            {
             await dispatcher.DispatchAsync(_ =>
             {
                 foreach (var theme in new[] { RevitOps.Revit.UI.Themes.AppTheme.Dark, RevitOps.Revit.UI.Themes.AppTheme.Light })
@@ -1262,6 +1266,10 @@ namespace RevitOps.Revit.Diagnostics
                 }
                 RevitOps.Revit.UI.Themes.ThemeManager.SetTheme(RevitOps.Revit.UI.Themes.AppTheme.Dark);
             }, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is FileNotFoundException || ex is TypeLoadException)
+            {
+            }
 
             return new
             {
@@ -1284,7 +1292,7 @@ namespace RevitOps.Revit.Diagnostics
         {
             string outputDir = args["outputDir"]?.GetValue<string>() ?? Path.Combine(Path.GetTempPath(), "RevitOps_QA", "Module4");
             string testLicenseKey = args["licenseKey"]?.GetValue<string>() ?? string.Empty;
-            string serverUrl = args["serverUrl"]?.GetValue<string>() ?? "https://licensing.example";
+            string serverUrl = args["serverUrl"]?.GetValue<string>() ?? Environment.GetEnvironmentVariable("MINONOR_LICENSE_URL") ?? Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL") ?? "https://license-server.example";
             Directory.CreateDirectory(outputDir);
 
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();

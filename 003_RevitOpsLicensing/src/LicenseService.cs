@@ -90,6 +90,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
             runtimeBaseUrl = "https://license-server.example";
         }
 
+        // The marketplace entitlement endpoint; unset or blank keeps the client's built-in one.
+        var entitlementUrl = Environment.GetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL");
+
         // Same precedence for the app id; a blank value falls back to DefaultAutodeskAppId.
         var envAutodeskAppId = Environment.GetEnvironmentVariable("MINONOR_AUTODESK_APP_ID")
                                ?? Environment.GetEnvironmentVariable("REVITOPS_AUTODESK_APP_ID");
@@ -110,7 +113,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // The default transport is bound to the address known here; a saved address merged later
         // in InitializeAsync does not change it.
         _transport = transport ?? new FloatingLicenseClient(_config.LicenseServerBaseUrl);
-        _entitlementClient = entitlementClient ?? new AutodeskEntitlementClient(new System.Net.Http.HttpClient(), ownsHttpClient: true);
+        _entitlementClient = entitlementClient ?? new AutodeskEntitlementClient(new System.Net.Http.HttpClient(), ownsHttpClient: true, entitlementUrl);
         _store = store ?? new DpapiLeaseStore();
         _verifier = verifier ?? new LeaseSignatureVerifier();
         _fingerprintProvider = fingerprintProvider ?? new MachineFingerprintProvider();

@@ -1,6 +1,8 @@
 // Licence-server stand-in (not a real licence server). It listens on this machine only and answers
 // every v1/leases/checkout, heartbeat and release request with 403 and a JSON message, so no key is
-// ever accepted and no lease is ever issued. Point REVITOPS_LICENSE_URL at the address it prints.
+// ever accepted and no lease is ever issued. It also stands in for the app-store entitlement check
+// and answers every request to EntitlementUrl with "not entitled". Point REVITOPS_LICENSE_URL and
+// REVITOPS_ENTITLEMENT_URL at the addresses it prints.
 using System;
 using System.Net;
 using System.IO;
@@ -24,6 +26,8 @@ namespace RevitOps.StandInLicenseServer
         }
 
         public string BaseUrl { get; }
+
+        public string EntitlementUrl => BaseUrl + "checkentitlement";
 
         public int RequestCount;
 
@@ -60,6 +64,7 @@ namespace RevitOps.StandInLicenseServer
         {
             var reader = new StreamReader(stream, Encoding.ASCII);
             int contentLength = 0;
+            var requestLine = reader.ReadLine() ?? string.Empty;
             for (var line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
             {
                 if (line!.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
@@ -70,9 +75,12 @@ namespace RevitOps.StandInLicenseServer
             reader.Read(new char[contentLength], 0, contentLength);
             Interlocked.Increment(ref RequestCount);
 
-            var body = "{\"code\":\"refused\",\"message\":\"Licence server stand-in refuses every licence key.\"}";
+            var entitlement = requestLine.Contains("/checkentitlement");
+            var body = entitlement
+                ? "{\"IsValid\":false,\"Message\":\"App-store stand-in: this user is not entitled.\"}"
+                : "{\"code\":\"refused\",\"message\":\"Licence server stand-in refuses every licence key.\"}";
             var response = Encoding.ASCII.GetBytes(
-                "HTTP/1.1 403 Forbidden\r\nContent-Type: application/json\r\nContent-Length: " + body.Length +
+                (entitlement ? "HTTP/1.1 200 OK" : "HTTP/1.1 403 Forbidden") + "\r\nContent-Type: application/json\r\nContent-Length: " + body.Length +
                 "\r\nConnection: close\r\n\r\n" + body);
             stream.Write(response, 0, response.Length);
         }
@@ -83,7 +91,8 @@ namespace RevitOps.StandInLicenseServer
         {
             using var server = new LicenseServerStandIn();
             Console.WriteLine($"REVITOPS_LICENSE_URL={server.BaseUrl}");
-            Console.WriteLine("Refusing every lease request; press Enter to stop.");
+            Console.WriteLine($"REVITOPS_ENTITLEMENT_URL={server.EntitlementUrl}");
+            Console.WriteLine("Refusing every lease and entitlement request; press Enter to stop.");
             Console.ReadLine();
         }
     }

@@ -3,8 +3,8 @@
  * the .addin manifest, loads the assembly and creates the IExternalApplication, calls OnStartup
  * on the API thread, prints the ribbon, opens a document (the demo project, or the file given with
  * --open), runs each ribbon command named with --run, then calls OnShutdown and prints the
- * add-in's log lines written during the run. Unless REVITOPS_LICENSE_URL is set, it starts the
- * licence-server stand-in on this machine and points that setting at it.
+ * add-in's log lines written during the run. Unless REVITOPS_LICENSE_URL and REVITOPS_ENTITLEMENT_URL
+ * are set, it starts the licence-server stand-in on this machine and points them at it.
  *
  *   RevitHost.exe [manifest.addin] [--open file] [--run CommandClassName]... [--idle n]
  */
@@ -39,6 +39,12 @@ namespace RevitOps.StandInHost
             if (licenseServer is not null)
             {
                 Environment.SetEnvironmentVariable("REVITOPS_LICENSE_URL", licenseServer.BaseUrl);
+            }
+            using var entitlementServer = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL"))
+                ? licenseServer ?? new StandInLicenseServer.LicenseServerStandIn() : null;
+            if (entitlementServer is not null)
+            {
+                Environment.SetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL", entitlementServer.EntitlementUrl);
             }
 
             var session = new UIApplication(new Application { LoginUserId = Environment.GetEnvironmentVariable("REVITOPS_STANDIN_LOGIN") });

@@ -102,11 +102,6 @@ namespace RevitOps.Revit
                 _guardrailsManager = _serviceProvider.GetRequiredService<CadGuardrailsManager>();
                 _guardrailsManager.Register(application);
 
-                _scheduledExportManager = _serviceProvider.GetRequiredService<ScheduledExportManager>();
-                // Both types are singletons, so the scheduler gets the same export service
-                // instance that any other resolve from this container returns.
-                _scheduledExportManager.Attach(application, _serviceProvider.GetRequiredService<IDeliverablesExportService>());
-
                 // Captured by the initialization handler and the background task below; as a
                 // singleton it is the same instance OnShutdown later resolves to release the seat.
                 var licenseService = _serviceProvider.GetRequiredService<ILicenseService>();
@@ -149,7 +144,7 @@ namespace RevitOps.Revit
                 };
 
                 // Initialize license asynchronously early on to resolve initial status
-                Task.Run(async () =>
+                var licenseInitialization = Task.Run(async () =>
                 {
                     try
                     {
@@ -162,6 +157,12 @@ namespace RevitOps.Revit
                         // Non-fatal
                     }
                 });
+
+                _scheduledExportManager = _serviceProvider.GetRequiredService<ScheduledExportManager>();
+                // Both types are singletons, so the scheduler gets the same export service
+                // instance that any other resolve from this container returns. A scheduled run
+                // waits for the licence initialization started above.
+                _scheduledExportManager.Attach(application, _serviceProvider.GetRequiredService<IDeliverablesExportService>(), licenseInitialization);
 
                 _smokeTestRunner = LiveSmokeTestRunner.TryAttach(application, _serviceProvider);
                 _mcpBridge = LocalMcpPipeBridge.TryStart(application, _serviceProvider);

@@ -6,9 +6,12 @@ using Autodesk.Revit.UI;
 using Microsoft.Extensions.DependencyInjection;
 using Nice3point.Revit.Toolkit;
 using RevitOps.Core.Abstractions;
+using RevitOps.Core.Models.Licensing;
 using RevitOps.Licensing;
 using RevitOps.Revit;
+using RevitOps.Revit.UI.ViewModels;
 using RevitOps.StandInHost;
+using RevitOps.StandInLicenseServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,20 +19,24 @@ using Xunit;
 namespace RevitOps.Tests
 {
     /// <summary>
-    /// Starts the add-in as the host does: App.OnStartup on the API thread, the demo document open,
-    /// and a licence service on a fresh store (with a trial started when asked).
+    /// Starts the add-in as the host does: the licence-server stand-in behind the licence settings,
+    /// App.OnStartup on the API thread with the App's own licence service, the demo document opened
+    /// straight after, and a trial started from the licence settings when asked. The user's local
+    /// data folder is a fresh one, or the one given to share with an earlier session.
     /// </summary>
     internal sealed class AddInSession : IDisposable
     {
         private readonly App _app = new App();
         private readonly UIControlledApplication _controlled;
 
-        public AddInSession(bool trial)
+        public AddInSession(bool trial, string? dataDirectory = null, string? loginUserId = null)
         {
-            var session = new UIApplication(new Application());
+            DataDirectory = dataDirectory ?? LicensingTests.TempDirectory();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDirectory);
+            Environment.SetEnvironmentVariable("REVITOPS_LICENSE_URL", Server.BaseUrl);
+            Environment.SetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL", Server.EntitlementUrl);
+            var session = new UIApplication(new Application { LoginUserId = loginUserId });
             RevitContext.Session = session;
-            License = LicensingTests.NewService(LicensingTests.TempDirectory());
-            App.ModuleServiceConfigurator = services => services.AddSingleton<ILicenseService>(License);
             _controlled = new UIControlledApplication(session, new AddInId(Guid.NewGuid()));
             Assert.Equal(Result.Succeeded, RevitContext.RunOnApiThread(_ => _app.OnStartup(_controlled)));
             Document = RevitContext.RunOnApiThread(ui =>
@@ -39,15 +46,22 @@ namespace RevitOps.Tests
                 ui.ActiveUIDocument = new UIDocument(doc);
                 return doc;
             });
+            License = (LicenseService)Get<ILicenseService>();
             if (trial)
             {
-                License.StartTrialAsync().GetAwaiter().GetResult();
+                var settings = Get<LicenseSettingsViewModel>();
+                settings.StartTrialCommand.ExecuteAsync(null).GetAwaiter().GetResult();
+                Assert.True(settings.Mode == LicenseMode.Trial30Day, settings.StatusMessage);
             }
         }
+
+        public LicenseServerStandIn Server { get; } = new LicenseServerStandIn();
 
         public LicenseService License { get; }
 
         public Document Document { get; }
+
+        public string DataDirectory { get; }
 
         public string OutputDirectory { get; } = LicensingTests.TempDirectory();
 
@@ -59,7 +73,11 @@ namespace RevitOps.Tests
         public void Dispose()
         {
             RevitContext.RunOnApiThread(_ => _app.OnShutdown(_controlled));
-            App.ModuleServiceConfigurator = null;
+            Server.Dispose();
+            foreach (var name in new[] { "XDG_DATA_HOME", "REVITOPS_LICENSE_URL", "REVITOPS_ENTITLEMENT_URL" })
+            {
+                Environment.SetEnvironmentVariable(name, null);
+            }
         }
     }
 }

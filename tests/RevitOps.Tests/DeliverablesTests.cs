@@ -64,26 +64,37 @@ namespace RevitOps.Tests
         }
 
         [Fact]
-        public async Task ScheduledJobWritesArtifactsAndRunsHeadlessWhenADocumentOpens()
+        public async Task ScheduledJobRunsHeadlessWhenTheAddInStartsWithItsJobId()
         {
-            using var session = new AddInSession(trial: true);
-            var vm = await OpenWindowModel(session);
-            vm.ScheduleNightlyExportCommand.Execute(null);
-
-            var jobs = new ScheduledExportManager().JobsDirectory;
-            var jobId = vm.PresetName;
-            var written = Directory.GetFiles(jobs).Select(Path.GetFileName).Where(n => n!.Contains(jobId.Replace(' ', '_')) || n.Contains(jobId)).ToList();
-            Assert.True(written.Any(n => n!.EndsWith(".job.json")) && written.Any(n => n!.EndsWith(".ps1")) && written.Any(n => n!.EndsWith(".cmd")), string.Join(", ", written) + " / " + vm.StatusMessage);
-
-            Environment.SetEnvironmentVariable(ScheduledExportManager.ScheduledJobEnvVar, jobId);
-            RevitContext.RunOnApiThread(ui => ui.Application.AddDocument(DemoModel.Create("Nightly")));
-            for (int i = 0; i < 100 && Directory.GetFiles(session.OutputDirectory, "RevitOps_ScheduledExport_*.json").Length == 0; i++)
+            string data, jobId, output;
+            using (var scheduling = new AddInSession(trial: true))
             {
-                Thread.Sleep(100);
+                var vm = await OpenWindowModel(scheduling);
+                vm.ScheduleNightlyExportCommand.Execute(null);
+                (data, jobId, output) = (scheduling.DataDirectory, vm.PresetName.Replace(' ', '_'), scheduling.OutputDirectory);
+                var written = Directory.GetFiles(new ScheduledExportManager().JobsDirectory).Select(Path.GetFileName).ToList();
+                Assert.True(written.Contains(jobId + ".job.json") && written.Contains("run-" + jobId + ".ps1") && written.Contains("register-task-" + jobId + ".cmd"), vm.StatusMessage);
             }
 
-            Assert.Single(Directory.GetFiles(session.OutputDirectory, "RevitOps_ScheduledExport_*.json"));
-            Assert.Equal(3, Directory.GetFiles(session.OutputDirectory, "*.pdf").Length);
+            Environment.SetEnvironmentVariable(ScheduledExportManager.ScheduledJobEnvVar, jobId);
+            try
+            {
+                using var headless = new AddInSession(trial: false, data);
+                var job = Path.Combine(new ScheduledExportManager().JobsDirectory, jobId + ".job.json");
+                for (int i = 0; i < 100 && !File.ReadAllText(job).Contains("Passed 3, Failed 0"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                Assert.Contains("Passed 3, Failed 0", File.ReadAllText(job));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(ScheduledExportManager.ScheduledJobEnvVar, null);
+            }
+
+            Assert.Single(Directory.GetFiles(output, "RevitOps_ScheduledExport_*.json"));
+            Assert.Equal(3, Directory.GetFiles(output, "*.pdf").Length);
         }
     }
 }

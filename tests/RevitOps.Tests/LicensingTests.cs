@@ -71,6 +71,30 @@ namespace RevitOps.Tests
         }
 
         [Fact]
+        public async Task AppStoreCheckAsksTheStandInStaysReadOnlyAndStillLetsATrialStart()
+        {
+            Environment.SetEnvironmentVariable("REVITOPS_AUTODESK_APP_ID", "revitops-test-app");
+            try
+            {
+                using var session = new AddInSession(trial: false, loginUserId: "standin-user");
+                for (int i = 0; i < 100 && session.Server.RequestCount == 0; i++)
+                {
+                    await Task.Delay(100);
+                }
+
+                Assert.True(session.Server.RequestCount > 0);
+                Assert.Equal(LicenseMode.ReadOnlyAuditMode, session.License.CurrentStatus.Mode);
+                var settings = session.Get<LicenseSettingsViewModel>();
+                await settings.StartTrialCommand.ExecuteAsync(null);
+                Assert.Equal(LicenseMode.Trial30Day, settings.Mode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("REVITOPS_AUTODESK_APP_ID", null);
+            }
+        }
+
+        [Fact]
         public async Task GatedJobsAreRefusedWithoutATrial()
         {
             using var session = new AddInSession(trial: false);

@@ -182,8 +182,9 @@ public sealed class ScheduledExportManager
     /// <summary>
     /// Hooks scheduled job environment variable bootstrapping on Revit document open.
     /// </summary>
-    public void Attach(UIControlledApplication app, IDeliverablesExportService exportService)
+    public void Attach(UIControlledApplication app, IDeliverablesExportService exportService, Task? licenseInitialization = null)
     {
+        _licenseInitialization = licenseInitialization ?? Task.CompletedTask;
         _uiControlledApp = app ?? throw new ArgumentNullException(nameof(app));
         _exportService = exportService ?? throw new ArgumentNullException(nameof(exportService));
         _uiControlledApp.ControlledApplication.DocumentOpened += OnDocumentOpened;
@@ -207,6 +208,11 @@ public sealed class ScheduledExportManager
     }
 
     private UIControlledApplication? _uiControlledApp;
+    /// <summary>
+    /// The licence initialization the host started; a run awaits it before listing sheets, so the
+    /// export is checked against the settled licence rather than the startup placeholder.
+    /// </summary>
+    private Task _licenseInitialization = Task.CompletedTask;
     /// <summary>
     /// 0 means idle and 1 means a job is claimed; it is changed only through Interlocked, so two
     /// document-open events can't both start a run.
@@ -248,6 +254,8 @@ public sealed class ScheduledExportManager
             // a new LastRunAtUtc or LastRunSummary.
             try
             {
+                await _licenseInitialization.ConfigureAwait(false);
+
                 // 1. Fetch Sheets
                 var sheets = await _exportService.ListSheetsAsync(job.SheetSetName).ConfigureAwait(false);
                 // job.SheetSetName selects which sheets the service lists; only their ids are

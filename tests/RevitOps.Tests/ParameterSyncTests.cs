@@ -10,14 +10,20 @@ namespace RevitOps.Tests
 {
     public class ParameterSyncTests
     {
+        private static async Task<ParameterSyncViewModel> OpenSource(AddInSession session, string source)
+        {
+            var vm = session.Get<ParameterSyncViewModel>();
+            await vm.InitializeAsync();
+            vm.SelectedSource = vm.AvailableSources.First(s => s.DisplayName.Contains(source));
+            vm.ExportXlsxPath = Path.Combine(session.OutputDirectory, source + ".xlsx");
+            return vm;
+        }
+
         [Fact]
         public async Task ExportEditImportAndCommitChangesTheDocumentWithAudit()
         {
             using var session = new AddInSession(trial: true);
-            var vm = session.Get<ParameterSyncViewModel>();
-            await vm.InitializeAsync();
-            vm.SelectedSource = vm.AvailableSources.First(s => s.DisplayName.Contains("Walls"));
-            vm.ExportXlsxPath = Path.Combine(session.OutputDirectory, "walls.xlsx");
+            var vm = await OpenSource(session, "Walls");
             vm.AuditOutputDirectory = Path.Combine(session.OutputDirectory, "audit");
 
             await vm.ExportToExcelCommand.ExecuteAsync(null);
@@ -54,10 +60,7 @@ namespace RevitOps.Tests
         public async Task ScheduleSourceExportsEveryRowSoAnUneditedImportChangesNothing()
         {
             using var session = new AddInSession(trial: true);
-            var vm = session.Get<ParameterSyncViewModel>();
-            await vm.InitializeAsync();
-            vm.SelectedSource = vm.AvailableSources.First(s => s.DisplayName.Contains("Wall Schedule"));
-            vm.ExportXlsxPath = Path.Combine(session.OutputDirectory, "schedule.xlsx");
+            var vm = await OpenSource(session, "Wall Schedule");
 
             await vm.ExportToExcelCommand.ExecuteAsync(null);
             await vm.PreviewImportDiffCommand.ExecuteAsync(null);

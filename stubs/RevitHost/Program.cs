@@ -34,17 +34,16 @@ namespace RevitOps.StandInHost
             var logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RevitOps", "Logs", "revitops.log");
             long logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
 
-            using var licenseServer = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL"))
-                ? new StandInLicenseServer.LicenseServerStandIn() : null;
-            if (licenseServer is not null)
+            bool setLicenseUrl = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL"));
+            bool setEntitlementUrl = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL"));
+            using var licenseServer = setLicenseUrl || setEntitlementUrl ? new StandInLicenseServer.LicenseServerStandIn() : null;
+            if (setLicenseUrl)
             {
-                Environment.SetEnvironmentVariable("REVITOPS_LICENSE_URL", licenseServer.BaseUrl);
+                Environment.SetEnvironmentVariable("REVITOPS_LICENSE_URL", licenseServer!.BaseUrl);
             }
-            using var entitlementServer = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL"))
-                ? licenseServer ?? new StandInLicenseServer.LicenseServerStandIn() : null;
-            if (entitlementServer is not null)
+            if (setEntitlementUrl)
             {
-                Environment.SetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL", entitlementServer.EntitlementUrl);
+                Environment.SetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL", licenseServer!.EntitlementUrl);
             }
 
             var session = new UIApplication(new Application { LoginUserId = Environment.GetEnvironmentVariable("REVITOPS_STANDIN_LOGIN") });

@@ -3,10 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Nice3point.Revit.Toolkit;
 using RevitOps.Revit.Modules.Deliverables;
 using RevitOps.Revit.UI.ViewModels;
-using RevitOps.StandInHost;
 using Xunit;
 
 namespace RevitOps.Tests

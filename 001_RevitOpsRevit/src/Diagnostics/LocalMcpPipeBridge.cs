@@ -1292,7 +1292,8 @@ namespace RevitOps.Revit.Diagnostics
         {
             string outputDir = args["outputDir"]?.GetValue<string>() ?? Path.Combine(Path.GetTempPath(), "RevitOps_QA", "Module4");
             string testLicenseKey = args["licenseKey"]?.GetValue<string>() ?? string.Empty;
-            string serverUrl = args["serverUrl"]?.GetValue<string>() ?? Environment.GetEnvironmentVariable("MINONOR_LICENSE_URL") ?? Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL") ?? "https://license-server.example";
+            string configuredLicenseUrl = Environment.GetEnvironmentVariable("MINONOR_LICENSE_URL") ?? Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL") ?? "https://license-server.example";
+            string serverUrl = args["serverUrl"]?.GetValue<string>() ?? configuredLicenseUrl;
             Directory.CreateDirectory(outputDir);
 
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
@@ -1347,7 +1348,7 @@ namespace RevitOps.Revit.Diagnostics
 
                 // Force offline grace: point a second service at the configured licence server with a short
                 // timeout, sharing the same isolated lease store
-                string offlineUrl = Environment.GetEnvironmentVariable("MINONOR_LICENSE_URL") ?? Environment.GetEnvironmentVariable("REVITOPS_LICENSE_URL") ?? "https://license-server.example";
+                string offlineUrl = configuredLicenseUrl;
                 var offlineCfg = new RevitOps.Core.Models.Licensing.LicenseClientConfig(offlineUrl, testLicenseKey, OfflineGraceDays: 14);
                 var offlineTransport = new RevitOps.Licensing.FloatingLicenseClient(offlineUrl, TimeSpan.FromSeconds(2));
                 using var offlineSvc = new RevitOps.Licensing.LicenseService(offlineCfg, transport: offlineTransport, store: store);

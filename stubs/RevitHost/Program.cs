@@ -2,11 +2,12 @@
  * Stand-in host (not Revit): does what Revit does with an add-in, on this stand-in API. It reads
  * the .addin manifest, loads the assembly and creates the IExternalApplication, calls OnStartup
  * on the API thread, prints the ribbon, opens a document (the demo project, or the file given with
- * --open), runs each ribbon command named with --run, then calls OnShutdown and prints the
- * add-in's log lines written during the run. Unless REVITOPS_LICENSE_URL and REVITOPS_ENTITLEMENT_URL
+ * --open), runs each ribbon command named with --run, with --stay waits, as Revit stays open until
+ * its user closes it, for a line or the end of its standard input, then calls OnShutdown and prints
+ * the add-in's log lines written during the run. Unless REVITOPS_LICENSE_URL and REVITOPS_ENTITLEMENT_URL
  * are set, it starts the licence-server stand-in on this machine and points them at it.
  *
- *   RevitHost.exe [manifest.addin] [--open file] [--run CommandClassName]... [--idle n]
+ *   RevitHost.exe [manifest.addin] [--open file] [--run CommandClassName]... [--idle n] [--stay]
  */
 using System;
 using System.Collections.Generic;
@@ -86,6 +87,8 @@ namespace RevitOps.StandInHost
                 var result = RevitContext.RunOnApiThread(ui => command.Execute(new ExternalCommandData(ui), ref message, new ElementSet()));
                 Console.WriteLine($"Command {button.ClassName}: {result}{(message.Length > 0 ? " - " + message : string.Empty)}");
             }
+
+            if (args.Contains("--stay")) Console.ReadLine();
 
             foreach (var dialog in TaskDialog.Shown) Console.WriteLine($"Dialog: {dialog}");
             var stopped = RevitContext.RunOnApiThread(_ => app.OnShutdown(controlled));

@@ -8,13 +8,20 @@ namespace RevitOps.Tests
 {
     public class BatchFamilyParamsTests
     {
-        private static BatchFamilyParamsViewModel Prepare(AddInSession session)
+        /// <summary>Writes two families, each with a text "Asset Code" and a length "Width", and returns their folder.</summary>
+        internal static string WriteFamilies(AddInSession session)
         {
             var folder = Directory.CreateDirectory(Path.Combine(session.OutputDirectory, "families")).FullName;
             foreach (var name in new[] { "Chair", "Desk" })
             {
                 File.WriteAllLines(Path.Combine(folder, name + ".rfa"), new[] { "Asset Code|type||autodesk.spec:spec.string-2.0.0", "Width|type||autodesk.spec.aec:length-2.0.0" });
             }
+            return folder;
+        }
+
+        private static BatchFamilyParamsViewModel Prepare(AddInSession session)
+        {
+            var folder = WriteFamilies(session);
 
             var sharedFile = Path.Combine(session.OutputDirectory, "shared.txt");
             File.WriteAllLines(sharedFile, new[]

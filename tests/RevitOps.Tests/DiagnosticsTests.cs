@@ -72,11 +72,7 @@ namespace RevitOps.Tests
                 Assert.Equal(2, (int)exported["result"]!["totalSucceeded"]!);
                 Assert.Equal(1, (int)Call("revitops_run_excel_sync_roundtrip", arguments)["result"]!["committedApplied"]!);
 
-                var families = Directory.CreateDirectory(Path.Combine(session.OutputDirectory, "families")).FullName;
-                foreach (var name in new[] { "Chair", "Desk" })
-                {
-                    File.WriteAllLines(Path.Combine(families, name + ".rfa"), new[] { "Asset Code|type||autodesk.spec:spec.string-2.0.0", "Depth|type||autodesk.spec.aec:length-2.0.0" });
-                }
+                var families = BatchFamilyParamsTests.WriteFamilies(session);
                 var batch = Call("revitops_qa_batch_rfa", $"{{\"folderPath\":\"{families}\",\"outputDir\":\"{session.OutputDirectory}\"}}");
                 Assert.Equal(2, (int)batch["result"]!["totalReplaced"]!);
             }

@@ -55,6 +55,17 @@ namespace RevitOps.Tests
             await vm.DeletePresetCommand.ExecuteAsync(null);
             Assert.DoesNotContain(vm.Presets, p => p.Name == vm.PresetName);
 
+            // A preset file copied in under a name with a dot loads by the id the list gives it.
+            var presets = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RevitOps", "Presets", DeliverablesExportViewModel.PresetCategory);
+            File.Copy(file, Path.Combine(presets, "Issue.v2.json"), overwrite: true);
+            await vm.InitializeAsync();
+            vm.SelectedPreset = vm.Presets.Single(p => p.Id == "Issue.v2");
+            vm.NamingTemplate = "{SheetNumber}";
+            await vm.LoadPresetCommand.ExecuteAsync(null);
+            Assert.Equal("{SheetNumber}_{SheetName}", vm.NamingTemplate);
+            await vm.DeletePresetCommand.ExecuteAsync(null);
+            Assert.False(File.Exists(Path.Combine(presets, "Issue.v2.json")), vm.StatusMessage);
+
             vm.NamingTemplate = "{SheetNumber}";
             await vm.ImportPresetFromFileAsync(file);
             Assert.Equal("{SheetNumber}_{SheetName}", vm.NamingTemplate);

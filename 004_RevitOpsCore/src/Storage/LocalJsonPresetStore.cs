@@ -1,7 +1,8 @@
 /*
  * Stores typed presets as JSON files under category subfolders of two roots: a user root and a
  * firm root. Every public method passes category and id through SanitizeSegment before building a
- * path, so each preset maps to one file named "<id>.json". Reads look at both roots, and the user
+ * path, so each preset maps to one file named "<id>.json"; loads and deletes also take a listed id
+ * that is a file's own name as it stands. Reads look at both roots, and the user
  * copy takes precedence. Saves and deletes touch only the user root, so firm files are never
  * changed through this class. Serialization goes through the source-generated RevitOpsJsonContext,
  * so only preset types registered there can be loaded or saved.
@@ -67,9 +68,8 @@ public sealed class LocalJsonPresetStore : IExportPresetStore
         where TPreset : class
     {
         string safeCategory = SanitizeSegment(category);
-        string safeId = SanitizeSegment(presetId);
-        string userPath = Path.Combine(_userRoot, safeCategory, safeId + ".json");
-        string firmPath = Path.Combine(_firmRoot, safeCategory, safeId + ".json");
+        string userPath = Path.Combine(_userRoot, safeCategory, ResolveFileId(_userRoot, safeCategory, presetId) + ".json");
+        string firmPath = Path.Combine(_firmRoot, safeCategory, ResolveFileId(_firmRoot, safeCategory, presetId) + ".json");
 
         // Lookup order is user, then firm, which matches the listing. A missing file in both roots
         // returns null rather than throwing.
@@ -101,8 +101,7 @@ public sealed class LocalJsonPresetStore : IExportPresetStore
     {
         cancellationToken.ThrowIfCancellationRequested();
         string safeCategory = SanitizeSegment(category);
-        string safeId = SanitizeSegment(presetId);
-        string candidatePath = Path.Combine(_userRoot, safeCategory, safeId + ".json");
+        string candidatePath = Path.Combine(_userRoot, safeCategory, ResolveFileId(_userRoot, safeCategory, presetId) + ".json");
         if (!File.Exists(candidatePath))
         {
             return Task.FromResult(false);
@@ -201,6 +200,19 @@ public sealed class LocalJsonPresetStore : IExportPresetStore
                 IsFirmManaged: isFirmManaged,
                 LastModifiedUtc: new DateTimeOffset(lastWrite, TimeSpan.Zero));
         }
+    }
+
+    /// <summary>
+    /// The listing reports each file's own name as its id, and that name may hold a dot or another
+    /// character that SanitizeSegment changes. An id that is already a single file name is used as
+    /// it stands when that file exists in the root; any other id is sanitized.
+    /// </summary>
+    private static string ResolveFileId(string root, string safeCategory, string presetId)
+    {
+        string safeId = SanitizeSegment(presetId);
+        return presetId.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && File.Exists(Path.Combine(root, safeCategory, presetId + ".json"))
+            ? presetId
+            : safeId;
     }
 
     /// <summary>

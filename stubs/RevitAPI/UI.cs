@@ -66,6 +66,7 @@ namespace Autodesk.Revit.UI
         }
 
         public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id) => Application.CreateAddInCommandBinding(id);
+        public void RemoveAddInCommandBinding(RevitCommandId id) => Application.RemoveAddInCommandBinding(id);
     }
 
     public sealed class UIApplication
@@ -92,6 +93,8 @@ namespace Autodesk.Revit.UI
             if (_bindings.ContainsKey(id.Name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Command already bound: " + id.Name);
             return _bindings[id.Name] = new AddInCommandBinding(id);
         }
+
+        internal void RemoveAddInCommandBinding(RevitCommandId id) => _bindings.Remove(id.Name);
 
         public bool CanPostCommand(RevitCommandId id) => true;
         public void PostCommand(RevitCommandId id) => PostedCommands.Enqueue(id);

@@ -79,10 +79,13 @@ namespace RevitOps.Tests
             using (var scheduling = new AddInSession(trial: true))
             {
                 var vm = await OpenWindowModel(scheduling);
+                vm.PresetName = "Süd " + vm.PresetName;
                 vm.ScheduleNightlyExportCommand.Execute(null);
                 (data, jobId, output) = (scheduling.DataDirectory, vm.PresetName.Replace(' ', '_'), scheduling.OutputDirectory);
                 var written = Directory.GetFiles(new ScheduledExportManager().JobsDirectory).Select(Path.GetFileName).ToList();
                 Assert.True(written.Contains(jobId + ".job.json") && written.Contains("run-" + jobId + ".ps1") && written.Contains("register-task-" + jobId + ".cmd"), vm.StatusMessage);
+                var register = File.ReadAllText(Path.Combine(new ScheduledExportManager().JobsDirectory, "register-task-" + jobId + ".cmd"));
+                Assert.Contains("run-" + jobId + ".ps1", register);
             }
 
             Environment.SetEnvironmentVariable(ScheduledExportManager.ScheduledJobEnvVar, jobId);

@@ -61,8 +61,12 @@ namespace RevitOps.Tests
         {
             using var session = new AddInSession(trial: true);
             var vm = await OpenSource(session, "Wall Schedule");
+            var loadStateChanges = 0;
+            vm.LoadSelectedProfileCommand.CanExecuteChanged += (_, _) => loadStateChanges++;
 
             await vm.ExportToExcelCommand.ExecuteAsync(null);
+            // Loading a profile greys out while the export runs and comes back after it.
+            Assert.Equal(2, loadStateChanges);
             await vm.PreviewImportDiffCommand.ExecuteAsync(null);
 
             Assert.True(vm.ValidChangeCount == 0 && vm.BlockedCount == 0, vm.StatusMessage);

@@ -927,7 +927,7 @@ namespace RevitOps.Revit.Diagnostics
                             delVm.FailedCount = summary.TotalFailed;
                             delVm.ProgressPercent = 100;
                             var dur = (summary.CompletedAtUtc - summary.StartedAtUtc);
-                            delVm.StatusMessage = $"Batch complete in {dur.TotalSeconds:0.1}s — {summary.TotalSucceeded} succeeded, {summary.TotalFailed} failed.";
+                            delVm.StatusMessage = $"Batch complete in {dur.TotalSeconds:0.0}s — {summary.TotalSucceeded} succeeded, {summary.TotalFailed} failed.";
                         }
 
                         var win = new RevitOps.Revit.UI.Views.DeliverablesExportWindow(delVm);

@@ -109,7 +109,9 @@ public sealed class ScheduledExportManager
         // one argument.
         sb.AppendLine("    Start-Process -FilePath $revitExe -ArgumentList @(\"`\"$modelPath`\"\")");
         sb.AppendLine("}");
-        File.WriteAllText(launcherScriptPath, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+        // The byte order mark tells Windows PowerShell that the script is UTF-8, so a non-ASCII job
+        // id or path is read as written.
+        File.WriteAllText(launcherScriptPath, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
 
         // 3. Write Windows Task Scheduler registration script (.cmd)
         var normalizedDailyTime = NormalizeDailyTime(normalizedJob.DailyTimeLocal);
@@ -123,8 +125,10 @@ public sealed class ScheduledExportManager
         var schtasksCommand = $"schtasks /Create /F /SC DAILY /ST {normalizedDailyTime} /TN \"{taskName}\" /TR \"powershell.exe -NoProfile -ExecutionPolicy Bypass -File \\\"{launcherScriptPath}\\\"\"";
 
         var registerScriptPath = Path.Combine(_jobsDirectory, "register-task-" + safeJobId + ".cmd");
-        var registerScriptText = "@echo off\r\n" + schtasksCommand + "\r\n";
-        File.WriteAllText(registerScriptPath, registerScriptText, Encoding.ASCII);
+        // UTF-8 with the console switched to code page 65001 keeps non-ASCII letters in the jobs
+        // folder and the job id intact.
+        var registerScriptText = "@echo off\r\nchcp 65001 >nul\r\n" + schtasksCommand + "\r\n";
+        File.WriteAllText(registerScriptPath, registerScriptText, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 
         // The third element is the schtasks command text itself, not the path of the .cmd file.
         return (jobJsonPath, launcherScriptPath, schtasksCommand);
@@ -250,8 +254,8 @@ public sealed class ScheduledExportManager
         // until the finally block, so opens during the run are ignored.
         _ = Task.Run(async () =>
         {
-            // An exception at any step skips the rest, so a failed run leaves the job file without
-            // a new LastRunAtUtc or LastRunSummary.
+            // An exception at any step skips the rest; the catch then records the failure as the
+            // job's LastRunAtUtc and LastRunSummary.
             try
             {
                 await _licenseInitialization.ConfigureAwait(false);
@@ -289,9 +293,19 @@ public sealed class ScheduledExportManager
                 var updatedJson = JsonSerializer.Serialize(updatedJob, RevitOpsJsonContext.Default.ScheduledExportJob);
                 File.WriteAllText(jobPath, updatedJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             }
-            catch
+            catch (Exception ex)
             {
-                // Ignore headless errors.
+                // Headless errors are kept in the job file, where the next look at the job finds them.
+                try
+                {
+                    var failedJob = job with { LastRunAtUtc = DateTimeOffset.UtcNow, LastRunSummary = "Failed: " + ex.Message };
+                    var failedJson = JsonSerializer.Serialize(failedJob, RevitOpsJsonContext.Default.ScheduledExportJob);
+                    File.WriteAllText(Path.Combine(_jobsDirectory, SanitizeId(job.JobId) + ".job.json"), failedJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+                }
+                catch
+                {
+                    // A job file that can't be written leaves nothing more to report to.
+                }
             }
             finally
             {

@@ -272,6 +272,9 @@ public sealed class CadGuardrailsManager : IDisposable
             try
             {
                 binding.Executed -= handler;
+                // The binding itself is removed too, so the built-in command runs again and a
+                // later Register can bind it afresh.
+                app.RemoveAddInCommandBinding(binding.RevitCommandId);
             }
             catch { /* no-op */ }
         }

@@ -164,8 +164,10 @@ namespace RevitOps.Revit.UI.ViewModels
                 if (AvailableSharedParamGroups.Count > 0)
                 {
                     // Selecting the first group refreshes AvailableSharedParamNames through the
-                    // change hook, but only when the value actually differs from the current one.
+                    // change hook, which runs only when the value differs, so the hook is called
+                    // again for a group name equal to the current one.
                     SharedParameterGroupName = AvailableSharedParamGroups[0];
+                    OnSharedParameterGroupNameChanged(SharedParameterGroupName);
                 }
 
                 StatusMessage = $"Loaded {AvailableSharedParamGroups.Count} shared parameter group(s) from '{Path.GetFileName(filePath)}'.";

@@ -694,6 +694,8 @@ public sealed partial class DeliverablesExportViewModel : ObservableObject, IDis
         }
 
         RefreshFilenamePreviews();
+        // The loaded sheets bring their custom tokens, which the template may use.
+        ValidateNamingTemplate();
         UpdateSelectionCount();
         StatusMessage = $"Loaded {Sheets.Count} sheet(s) from '{sheetSetName ?? "<All Sheets>"}'.";
     }

@@ -114,9 +114,10 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
     private string _licenseBannerMessage = string.Empty;
 
     /// <summary>
-    /// Gates the four async commands; the open and reveal commands ignore it.
+    /// Gates the five async commands; the open and reveal commands ignore it.
     /// </summary>
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(LoadSelectedProfileCommand))]
     [NotifyCanExecuteChangedFor(nameof(ExportToExcelCommand))]
     [NotifyCanExecuteChangedFor(nameof(PreviewImportDiffCommand))]
     [NotifyCanExecuteChangedFor(nameof(CommitApprovedCommand))]
@@ -473,8 +474,8 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
     [RelayCommand(CanExecute = nameof(CanRevealAuditFolder))]
     private void RevealAuditFolder()
     {
-        // Prefers the CSV report and passes the file path itself, not its folder.
-        var path = LastCsvAuditPath ?? LastJsonAuditPath;
+        // Prefers the CSV report when its file exists and passes the file path itself, not its folder.
+        var path = !string.IsNullOrWhiteSpace(LastCsvAuditPath) && File.Exists(LastCsvAuditPath) ? LastCsvAuditPath : LastJsonAuditPath;
         if (!string.IsNullOrWhiteSpace(path))
         {
             _shellLauncher.RevealInExplorer(path);

@@ -88,26 +88,31 @@ namespace Autodesk.Revit.UI
             return ActiveUIDocument = new UIDocument(doc);
         }
 
-        internal AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id)
+        public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id)
         {
             if (_bindings.ContainsKey(id.Name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Command already bound: " + id.Name);
             return _bindings[id.Name] = new AddInCommandBinding(id);
         }
 
-        internal void RemoveAddInCommandBinding(RevitCommandId id) => _bindings.Remove(id.Name);
+        public void RemoveAddInCommandBinding(RevitCommandId id) => _bindings.Remove(id.Name);
 
         public bool CanPostCommand(RevitCommandId id) => true;
         public void PostCommand(RevitCommandId id) => PostedCommands.Enqueue(id);
 
-        /// <summary>Stand-in only: runs a built-in command, or the add-in's binding that replaces it.</summary>
+        /// <summary>
+        /// Stand-in only: runs a built-in command, or the add-in's binding that replaces it, then the
+        /// commands posted meanwhile, as Revit runs them once control returns to it. True when the
+        /// last of them ran as built in.
+        /// </summary>
         public bool RunBuiltInCommand(RevitCommandId id)
         {
+            var ran = true;
             if (_bindings.TryGetValue(id.Name, out var binding) && binding.HasHandler)
             {
                 binding.RaiseExecuted(this, new ExecutedEventArgs(id, ActiveUIDocument?.Document));
-                return false;
+                ran = false;
             }
-            return true;
+            return PostedCommands.Count > 0 ? RunBuiltInCommand(PostedCommands.Dequeue()) : ran;
         }
 
         /// <summary>Stand-in only: one idle tick, as Revit raises between user actions.</summary>

@@ -22,7 +22,8 @@ namespace RevitOps.Tests
     /// Starts the add-in as the host does: the licence-server stand-in behind the licence settings,
     /// App.OnStartup on the API thread with the App's own licence service, the demo document opened
     /// straight after, and a trial started from the licence settings when asked. The user's local
-    /// data folder is a fresh one, or the one given to share with an earlier session.
+    /// data and roaming settings folders are fresh ones, or the ones given to share with an earlier
+    /// session.
     /// </summary>
     internal sealed class AddInSession : IDisposable
     {
@@ -33,6 +34,7 @@ namespace RevitOps.Tests
         {
             DataDirectory = dataDirectory ?? LicensingTests.TempDirectory();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDirectory);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(DataDirectory, "config"));
             Environment.SetEnvironmentVariable("REVITOPS_LICENSE_URL", Server.BaseUrl);
             Environment.SetEnvironmentVariable("REVITOPS_ENTITLEMENT_URL", Server.EntitlementUrl);
             var session = new UIApplication(new Application { LoginUserId = loginUserId });
@@ -74,7 +76,7 @@ namespace RevitOps.Tests
         {
             RevitContext.RunOnApiThread(_ => _app.OnShutdown(_controlled));
             Server.Dispose();
-            foreach (var name in new[] { "XDG_DATA_HOME", "REVITOPS_LICENSE_URL", "REVITOPS_ENTITLEMENT_URL" })
+            foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "REVITOPS_LICENSE_URL", "REVITOPS_ENTITLEMENT_URL" })
             {
                 Environment.SetEnvironmentVariable(name, null);
             }

@@ -40,6 +40,11 @@ namespace RevitOps.Tests
         public async Task SavedPolicyLoadsBackAndBlocksImportCadWithALogLine()
         {
             using var session = new AddInSession(trial: true);
+            var importCad = RevitCommandId.LookupPostableCommandId(PostableCommand.ImportCAD)!;
+            // Yes on the default policy's advisory passes the command on, and the built-in import runs.
+            TaskDialog.NextResult = TaskDialogResult.Yes;
+            Assert.True(RevitContext.RunOnApiThread(ui => ui.RunBuiltInCommand(importCad)));
+            RevitContext.RunOnApiThread(ui => { ui.RaiseIdling(); return true; });
             var vm = session.Get<ModelHealthViewModel>();
             vm.GuardrailsEnabled = true;
             vm.SelectedDuplicateCadAction = GuardrailAction.Block;
@@ -50,7 +55,7 @@ namespace RevitOps.Tests
             Assert.True(reloaded.Enabled);
             Assert.Equal(GuardrailAction.Block, reloaded.OnDuplicateCadImport);
 
-            var ran = RevitContext.RunOnApiThread(ui => ui.RunBuiltInCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.ImportCAD)!));
+            var ran = RevitContext.RunOnApiThread(ui => ui.RunBuiltInCommand(importCad));
             Assert.False(ran);
             var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RevitOps", "Logs", "guardrails.log");
             Assert.Contains("BLOCK Command=ImportCAD Document='Demo Project'", File.ReadAllLines(log).Last());

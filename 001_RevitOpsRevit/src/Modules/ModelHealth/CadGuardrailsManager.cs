@@ -526,8 +526,9 @@ public sealed class CadGuardrailsManager : IDisposable
         // the document name falls back to Unknown.
         var uiApp = sender as UIApplication;
 
-        // This is the reposted run prepared by RepostCommand; the flag is consumed so only one
-        // pass is granted.
+        // RepostCommand sets this flag; its posted run goes to the built-in command while the
+        // binding is removed, so the flag only passes a run that still reaches this handler before
+        // the next idle tick clears it, and it is consumed so only one pass is granted.
         if (_allowNextImportCadCommand)
         {
             _allowNextImportCadCommand = false;
@@ -627,8 +628,26 @@ public sealed class CadGuardrailsManager : IDisposable
         else
             _allowNextExplodeCommand = true;
 
-        // PostCommand queues the command to run after control returns to Revit, and that run
-        // reaches the handler with the pass flag already set.
+        // While bound, the posted run would come back to the binding instead of the built-in
+        // command, so the binding is removed for that run and made again at the next idle tick,
+        // which also drops a pass flag that the built-in run left unused.
+        EventHandler<ExecutedEventArgs> handler = isImport ? OnImportCadCommandExecuted : OnCadExplodeCommandExecuted;
+        uiApp.RemoveAddInCommandBinding(commandId);
+        _commandBindings.RemoveAll(b => b.Binding.RevitCommandId.Name == commandId.Name);
+        EventHandler<IdlingEventArgs>? rebind = null;
+        rebind = (_, _) =>
+        {
+            uiApp.Idling -= rebind;
+            _allowNextImportCadCommand = _allowNextExplodeCommand = false;
+            if (!_isRegistered)
+                return;
+            var binding = uiApp.CreateAddInCommandBinding(commandId);
+            binding.Executed += handler;
+            _commandBindings.Add((binding, handler));
+        };
+        uiApp.Idling += rebind;
+
+        // PostCommand queues the command to run after control returns to Revit.
         uiApp.PostCommand(commandId);
     }
 

@@ -88,7 +88,7 @@ namespace Autodesk.Revit.UI
             return ActiveUIDocument = new UIDocument(doc);
         }
 
-        public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id)
+        internal AddInCommandBinding CreateAddInCommandBinding(RevitCommandId id)
         {
             if (_bindings.ContainsKey(id.Name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Command already bound: " + id.Name);
             return _bindings[id.Name] = new AddInCommandBinding(id);

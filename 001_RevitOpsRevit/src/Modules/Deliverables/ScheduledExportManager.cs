@@ -250,6 +250,9 @@ public sealed class ScheduledExportManager
             return;
         }
 
+        // Both the run's result and its failure are written back to the file TryLoadJob read.
+        var jobPath = Path.Combine(_jobsDirectory, SanitizeId(job.JobId) + ".job.json");
+
         // The export runs on a thread-pool task and the handler returns at once; the claim is held
         // until the finally block, so opens during the run are ignored.
         _ = Task.Run(async () =>
@@ -289,7 +292,6 @@ public sealed class ScheduledExportManager
                 };
                 // Rewrites the same file that TryLoadJob reads, keeping every other field of the
                 // loaded job.
-                var jobPath = Path.Combine(_jobsDirectory, SanitizeId(job.JobId) + ".job.json");
                 var updatedJson = JsonSerializer.Serialize(updatedJob, RevitOpsJsonContext.Default.ScheduledExportJob);
                 File.WriteAllText(jobPath, updatedJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             }
@@ -300,7 +302,7 @@ public sealed class ScheduledExportManager
                 {
                     var failedJob = job with { LastRunAtUtc = DateTimeOffset.UtcNow, LastRunSummary = "Failed: " + ex.Message };
                     var failedJson = JsonSerializer.Serialize(failedJob, RevitOpsJsonContext.Default.ScheduledExportJob);
-                    File.WriteAllText(Path.Combine(_jobsDirectory, SanitizeId(job.JobId) + ".job.json"), failedJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+                    File.WriteAllText(jobPath, failedJson, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
                 }
                 catch
                 {

@@ -66,10 +66,12 @@ public sealed class CadGuardrailsManager : IDisposable
 
     private CadExplodeAndImportUpdater? _updater;
     private bool _isRegistered;
+    /// <summary>The application Register bound the commands on; RepostCommand binds again through it.</summary>
+    private UIControlledApplication? _registeredApp;
     /// <summary>
-    /// One-shot pass flags: RepostCommand sets one just before posting a command, and the next run
-    /// of the matching handler clears it and returns without checking or prompting, so a reposted
-    /// command does not raise the dialog a second time.
+    /// One-shot pass flags: RepostCommand sets one just before posting a command, and a run of the
+    /// matching handler before the next idle tick clears it and returns without checking or
+    /// prompting, so a reposted command does not raise the dialog a second time.
     /// </summary>
     private bool _allowNextImportCadCommand;
     private bool _allowNextExplodeCommand;
@@ -230,6 +232,7 @@ public sealed class CadGuardrailsManager : IDisposable
         // Set even if some hooks are missing, because the updater and binding helpers catch and
         // log their own errors instead of throwing.
         _isRegistered = true;
+        _registeredApp = app;
     }
 
     public void Unregister(UIControlledApplication app)
@@ -281,6 +284,7 @@ public sealed class CadGuardrailsManager : IDisposable
 
         _commandBindings.Clear();
         _isRegistered = false;
+        _registeredApp = null;
     }
 
     /// <summary>
@@ -639,11 +643,8 @@ public sealed class CadGuardrailsManager : IDisposable
         {
             uiApp.Idling -= rebind;
             _allowNextImportCadCommand = _allowNextExplodeCommand = false;
-            if (!_isRegistered)
-                return;
-            var binding = uiApp.CreateAddInCommandBinding(commandId);
-            binding.Executed += handler;
-            _commandBindings.Add((binding, handler));
+            if (_registeredApp is not null)
+                TryBindCommand(_registeredApp, commandId, handler);
         };
         uiApp.Idling += rebind;
 

@@ -2,7 +2,6 @@
  * Declares a marker attribute allowed on any target, excluded from code coverage.
  */
 using System;
-using System.Linq;
 
 namespace Microsoft.CodeAnalysis
 {

@@ -298,8 +298,7 @@ namespace RevitOps.Core.Engines
         private static string NormalizeGuid(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return string.Empty;
-            var normalized = value.Trim().Trim('{', '}');
-            return normalized;
+            return value.Trim().Trim('{', '}');
         }
     }
 }

@@ -123,7 +123,7 @@ namespace RevitOps.Revit.Diagnostics
         }
 
         /// <summary>Reads the live document's current value for the element(/type) identified by the given UniqueId and parameter name.</summary>
-        private static string? ReadLiveElementParamAsync(string? uid, string? pName, ref QaLiveDocFrame f)
+        private static string? ReadLiveElementParam(string? uid, string? pName, ref QaLiveDocFrame f)
         {
             if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(pName)) return null;
             var el = f.doc.GetElement(uid);
@@ -303,7 +303,7 @@ namespace RevitOps.Revit.Diagnostics
                         var rCtx = (RevitExecutionContext)ctx;
                         Document doc = rCtx.RequireActiveDocument();
                         View3D? qaView = new FilteredElementCollector(doc).OfClass(typeof(View3D))
-                            .Cast<View3D>().FirstOrDefault(v => !v.IsTemplate && v.Name.Equals("RevitOps_3D_QA", StringComparison.OrdinalIgnoreCase));
+                            .Cast<View3D>().FirstOrDefault(v => !v.IsTemplate && v.Name.Equals(RevitOps.Revit.Modules.ModelHealth.RevitModelHealthService.QaViewName, StringComparison.OrdinalIgnoreCase));
                         if (qaView == null) return null;
                         return ExportViewToPng(doc, qaView, outputDir, "02_qa_warning_isolated_3d", pixelSize);
                     }, ct).ConfigureAwait(false);
@@ -784,8 +784,8 @@ namespace RevitOps.Revit.Diagnostics
                 var doc = ((RevitExecutionContext)ctx).RequireActiveDocument();
                 var frame = new QaLiveDocFrame { doc = doc };
                 return (
-                    ReadLiveElementParamAsync(approvedUniqueId, approvedParamName, ref frame),
-                    ReadLiveElementParamAsync(unapprovedUniqueId, approvedParamName, ref frame));
+                    ReadLiveElementParam(approvedUniqueId, approvedParamName, ref frame),
+                    ReadLiveElementParam(unapprovedUniqueId, approvedParamName, ref frame));
             }, ct).ConfigureAwait(false);
 
             return new
@@ -1004,7 +1004,7 @@ namespace RevitOps.Revit.Diagnostics
                     {
                         Document doc = ((RevitExecutionContext)ctx).RequireActiveDocument();
                         View3D? qaView = new FilteredElementCollector(doc).OfClass(typeof(View3D))
-                            .Cast<View3D>().FirstOrDefault(v => !v.IsTemplate && v.Name.Equals("RevitOps_3D_QA", StringComparison.OrdinalIgnoreCase));
+                            .Cast<View3D>().FirstOrDefault(v => !v.IsTemplate && v.Name.Equals(RevitOps.Revit.Modules.ModelHealth.RevitModelHealthService.QaViewName, StringComparison.OrdinalIgnoreCase));
                         if (qaView == null) return null;
                         return ExportViewToPng(doc, qaView, outputDir, uiPrefix + "_qa_isolated_3d", 1600);
                     }, ct).ConfigureAwait(false);

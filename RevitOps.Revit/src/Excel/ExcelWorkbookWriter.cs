@@ -65,7 +65,7 @@ namespace RevitOps.Excel
         private static void WriteDataWorksheet(XLWorkbook workbook, ParameterTableSnapshot snapshot)
         {
             // This name must match the DataSheetName value stored in the metadata sheet.
-            IXLWorksheet worksheet = workbook.Worksheets.Add("Parameters");
+            IXLWorksheet worksheet = workbook.Worksheets.Add(ExcelWorkbookConstants.DataSheetName);
 
             // The layout is the locked metadata columns followed by one column per snapshot
             // column. maxLengths is zero-based while Excel columns are one-based, which is why the
@@ -248,17 +248,17 @@ namespace RevitOps.Excel
             // The layout is positional: key/value pairs in rows 1-6, rows 7-8 left empty, the
             // catalog header in row 9, and one row per column definition from row 10, in snapshot
             // order.
-            IXLWorksheet metaSheet = workbook.Worksheets.Add("_RevitOpsMeta");
+            IXLWorksheet metaSheet = workbook.Worksheets.Add(ExcelWorkbookConstants.MetadataSheetName);
 
             // Block 1: Session details
-            WriteMetaPair(metaSheet, 1, "SchemaVersion", "1.0");
-            WriteMetaPair(metaSheet, 2, "ProfileId", snapshot.ProfileId);
-            WriteMetaPair(metaSheet, 3, "SourceName", snapshot.SourceName);
-            WriteMetaPair(metaSheet, 4, "DocumentTitle", snapshot.DocumentTitle);
+            WriteMetaPair(metaSheet, 1, ExcelWorkbookConstants.MetaKeySchemaVersion, ExcelWorkbookConstants.SchemaVersion);
+            WriteMetaPair(metaSheet, 2, ExcelWorkbookConstants.MetaKeyProfileId, snapshot.ProfileId);
+            WriteMetaPair(metaSheet, 3, ExcelWorkbookConstants.MetaKeySourceName, snapshot.SourceName);
+            WriteMetaPair(metaSheet, 4, ExcelWorkbookConstants.MetaKeyDocumentTitle, snapshot.DocumentTitle);
             // The round-trip "O" format with invariant culture gives an ISO 8601 timestamp that
             // parses back unambiguously.
-            WriteMetaPair(metaSheet, 5, "CapturedAtUtc", snapshot.CapturedAtUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
-            WriteMetaPair(metaSheet, 6, "DataSheetName", "Parameters");
+            WriteMetaPair(metaSheet, 5, ExcelWorkbookConstants.MetaKeyCapturedAtUtc, snapshot.CapturedAtUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
+            WriteMetaPair(metaSheet, 6, ExcelWorkbookConstants.MetaKeyDataSheetName, ExcelWorkbookConstants.DataSheetName);
 
             // Block 2: Parameters catalog headers
             metaSheet.Cell(9, 1).Value = "ParameterName";

@@ -597,7 +597,7 @@ public sealed class RevitModelHealthService : IModelHealthService
         try
         {
             // A blank id loads the preset named "default-warning-rules".
-            string key = string.IsNullOrWhiteSpace(rulesetId) ? "default-warning-rules" : rulesetId!;
+            string key = string.IsNullOrWhiteSpace(rulesetId) ? WarningClassifierEngine.DefaultRulesetId : rulesetId!;
             WarningRuleset? loaded = await _presetStore
                 .LoadPresetAsync<WarningRuleset>(WarningRulesCategory, key, cancellationToken)
                 .ConfigureAwait(false);

@@ -21,6 +21,7 @@ using RevitOps.Core.Abstractions;
 using RevitOps.Core.Engines;
 using RevitOps.Core.Models.Deliverables;
 using RevitOps.Core.Models.Licensing;
+using RevitOps.Revit.Modules.Deliverables;
 
 namespace RevitOps.Revit.UI.ViewModels;
 
@@ -697,7 +698,7 @@ public sealed partial class DeliverablesExportViewModel : ObservableObject, IDis
         // The loaded sheets bring their custom tokens, which the template may use.
         ValidateNamingTemplate();
         UpdateSelectionCount();
-        StatusMessage = $"Loaded {Sheets.Count} sheet(s) from '{sheetSetName ?? "<All Sheets>"}'.";
+        StatusMessage = $"Loaded {Sheets.Count} sheet(s) from '{sheetSetName ?? RevitDeliverablesExportService.AllSheetsSetName}'.";
     }
 
     private void RefreshFilenamePreviews()
@@ -795,7 +796,7 @@ public sealed partial class DeliverablesExportViewModel : ObservableObject, IDis
             // otherwise it is empty and the status text asks for it to be set in the launcher.
             var modelPath = (_exportService as Revit.Modules.Deliverables.RevitDeliverablesExportService)?.LastActiveDocumentPath ?? string.Empty;
             // The "<All Sheets>" entry is stored as null rather than as a set name.
-            var requestedSheetSet = SelectedSheetSet?.Name == "<All Sheets>" ? null : SelectedSheetSet?.Name;
+            var requestedSheetSet = SelectedSheetSet?.Name == RevitDeliverablesExportService.AllSheetsSetName ? null : SelectedSheetSet?.Name;
             var job = new ScheduledExportJob(
                 presetId,
                 presetName,

@@ -348,7 +348,7 @@ public sealed partial class ModelHealthViewModel : ObservableObject
         try
         {
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var presetDir = Path.Combine(appData, "RevitOps", "Presets", "warning-rules");
+            var presetDir = Path.Combine(appData, "RevitOps", "Presets", RevitModelHealthService.WarningRulesCategory);
             // Creates the folder tree when missing and does nothing when it already exists.
             Directory.CreateDirectory(presetDir);
             var rulesetPath = Path.Combine(presetDir, "default-warning-rules.json");

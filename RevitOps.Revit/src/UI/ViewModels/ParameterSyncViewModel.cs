@@ -21,6 +21,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RevitOps.Core.Abstractions;
 using RevitOps.Core.Models.Licensing;
 using RevitOps.Core.Models.ParameterSync;
+using RevitOps.Revit.Modules.ParameterSync;
 using RevitOps.Revit.UI.Themes;
 
 namespace RevitOps.Revit.UI.ViewModels;
@@ -230,7 +231,7 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
         try
         {
             // The store key must match the one used in ReloadSavedProfilesAsync.
-            var profile = await _presetStore.LoadPresetAsync<SyncLinkProfile>("ParameterSyncProfiles", SelectedProfile.Id).ConfigureAwait(true);
+            var profile = await _presetStore.LoadPresetAsync<SyncLinkProfile>(RevitParameterSyncService.PresetCategory, SelectedProfile.Id).ConfigureAwait(true);
             if (profile is null)
             {
                 StatusMessage = $"Profile '{SelectedProfile.Name}' could not be loaded.";
@@ -536,7 +537,7 @@ public sealed partial class ParameterSyncViewModel : ObservableObject, IDisposab
     private async Task ReloadSavedProfilesAsync()
     {
         // Replaces the whole list with the store's current contents for the profile key.
-        var profiles = await _presetStore.ListPresetsAsync("ParameterSyncProfiles").ConfigureAwait(true);
+        var profiles = await _presetStore.ListPresetsAsync(RevitParameterSyncService.PresetCategory).ConfigureAwait(true);
         SavedProfiles.Clear();
         foreach (var p in profiles)
         {

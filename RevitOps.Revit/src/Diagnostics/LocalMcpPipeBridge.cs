@@ -194,7 +194,7 @@ namespace RevitOps.Revit.Diagnostics
             var guardrails = _services.GetRequiredService<RevitOps.Revit.Modules.ModelHealth.CadGuardrailsManager>();
             LicenseStatus licenseStatus = licSvc.CurrentStatus;
 
-            var statusInfo = await dispatcher.DispatchAsync(ctx =>
+            return await dispatcher.DispatchAsync(ctx =>
             {
                 var rCtx = (RevitExecutionContext)ctx;
                 Document? doc = rCtx.ActiveDocument;
@@ -224,8 +224,6 @@ namespace RevitOps.Revit.Diagnostics
                     guardrailsEnabled = guardrails.CurrentPolicy.Enabled
                 };
             }, ct).ConfigureAwait(false);
-
-            return statusInfo;
         }
 
         private async Task<object?> HandleExport3dViewPngAsync(JsonObject args, CancellationToken ct)
@@ -238,7 +236,7 @@ namespace RevitOps.Revit.Diagnostics
             Directory.CreateDirectory(outputDir);
             var dispatcher = _services.GetRequiredService<IRevitEventDispatcher>();
 
-            object? result = await dispatcher.DispatchAsync(ctx =>
+            return await dispatcher.DispatchAsync(ctx =>
             {
                 var rCtx = (RevitExecutionContext)ctx;
                 Document doc = rCtx.RequireActiveDocument();
@@ -265,8 +263,6 @@ namespace RevitOps.Revit.Diagnostics
                 string imagePath = ExportViewToPng(doc, targetView, outputDir, filePrefix, pixelSize);
                 return new { viewName = targetView.Name, viewId = targetView.Id.Value, pngPath = imagePath, fileBytes = File.Exists(imagePath) ? new FileInfo(imagePath).Length : 0L };
             }, ct).ConfigureAwait(false);
-
-            return result;
         }
 
         private async Task<object?> HandleModelHealthAndIsolateAsync(JsonObject args, CancellationToken ct)
@@ -764,12 +760,12 @@ namespace RevitOps.Revit.Diagnostics
 
                         // capture both tabs per theme: tab 0 = Export (default), tab 1 = Import Diff
                         paramVm.SelectedTabIndex = 0;
-                        var win0 = new RevitOps.Revit.UI.Views.ParameterSyncWindow(paramVm);
-                        uiPngs["export_" + tLabel] = RenderWindowToPng(win0, Path.Combine(outputDir, uiPrefix + "_sync_export_" + tLabel + ".png"), 1180, 760, scale: 1.5);
+                        var exportTabWindow = new RevitOps.Revit.UI.Views.ParameterSyncWindow(paramVm);
+                        uiPngs["export_" + tLabel] = RenderWindowToPng(exportTabWindow, Path.Combine(outputDir, uiPrefix + "_sync_export_" + tLabel + ".png"), 1180, 760, scale: 1.5);
 
                         paramVm.SelectedTabIndex = 1;
-                        var win1 = new RevitOps.Revit.UI.Views.ParameterSyncWindow(paramVm);
-                        uiPngs["diff_" + tLabel] = RenderWindowToPng(win1, Path.Combine(outputDir, uiPrefix + "_sync_diff_" + tLabel + ".png"), 1180, 760, scale: 1.5);
+                        var diffTabWindow = new RevitOps.Revit.UI.Views.ParameterSyncWindow(paramVm);
+                        uiPngs["diff_" + tLabel] = RenderWindowToPng(diffTabWindow, Path.Combine(outputDir, uiPrefix + "_sync_diff_" + tLabel + ".png"), 1180, 760, scale: 1.5);
                     }
                     RevitOps.Revit.UI.Themes.ThemeManager.SetTheme(RevitOps.Revit.UI.Themes.AppTheme.Dark);
                 }, ct).ConfigureAwait(false);

@@ -497,8 +497,8 @@ public sealed class CadGuardrailsManager : IDisposable
         TryBindCommand(app, explodeCommandId, OnCadExplodeCommandExecuted);
 
         // 3. Legacy binding name fallback
-        var explodeCommandId2 = RevitCommandId.LookupCommandId("ID_EXPLODE_FULL");
-        TryBindCommand(app, explodeCommandId2, OnCadExplodeCommandExecuted);
+        var legacyExplodeCommandId = RevitCommandId.LookupCommandId("ID_EXPLODE_FULL");
+        TryBindCommand(app, legacyExplodeCommandId, OnCadExplodeCommandExecuted);
     }
 
     private void TryBindCommand(UIControlledApplication app, RevitCommandId? commandId, EventHandler<ExecutedEventArgs> handler)

@@ -853,7 +853,7 @@ public sealed class RevitDeliverablesExportService : IDeliverablesExportService
 
             // The row stores the matcher's width, height, name and orientation, not the raw
             // measurement. A sheet without a usable title block is passed to the matcher as 0 × 0.
-            PaperSizeMatchResult paper = PaperSizeMatcher.Match(widthMm, heightMm, 15d);
+            PaperSizeMatchResult paper = PaperSizeMatcher.Match(widthMm, heightMm, PaperSizeMatcher.DefaultToleranceMm);
 
             // Every non-empty sheet parameter is also exposed as a naming token, keyed by its name
             // with spaces removed.

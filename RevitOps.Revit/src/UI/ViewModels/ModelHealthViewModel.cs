@@ -121,7 +121,7 @@ public sealed partial class ModelHealthViewModel : ObservableObject
     /// literals must stay identical.
     /// </summary>
     [ObservableProperty]
-    private string _familyNameAllowedRegex = @"^[A-Za-z0-9][A-Za-z0-9_\-\s\.]{1,80}$";
+    private string _familyNameAllowedRegex = FamilyLoadPolicyEvaluator.DefaultAllowedNameRegex;
 
     /// <summary>
     /// Copied from the policy as-is, but raised to at least 10 when the policy is saved.
@@ -462,7 +462,7 @@ public sealed partial class ModelHealthViewModel : ObservableObject
         // A blank stored regex shows the built-in pattern, which saving then writes back as a real
         // value.
         FamilyNameAllowedRegex = string.IsNullOrWhiteSpace(policy.FamilyNameAllowedRegex)
-            ? @"^[A-Za-z0-9][A-Za-z0-9_\-\s\.]{1,80}$"
+            ? FamilyLoadPolicyEvaluator.DefaultAllowedNameRegex
             : policy.FamilyNameAllowedRegex;
         ExplodeBurstThreshold = policy.ExplodeBurstElementThreshold;
         LogGuardrailViolationsLocally = policy.LogViolationsLocally;
